@@ -1,0 +1,1 @@
+// Script# runtime stand-in
