@@ -30,17 +30,36 @@ namespace DrateVan {
         
         public static void Load() {
             SytenexSite.SytenexReady(() => {
-                // load our css
-                MyCss.AddStyleOnce(typeof(BelriniaSite).FullName, Css.Replace("%ImgPath2%", Project.Config.ImgPath2));
-
                 jQuery.OnDocumentReady(() => {
 
                     // load our config
                     ConfigCommon.Load();
 
+                    LoadToolbar();
+                    jQuery.Select("#logo a").Attribute("href", Project.Config.MelneBexUrl);
+                    BelriniaFooter.Load();
+
+                    FacebookCommon.Load(); 
+
+                    BelriniaUser.LoadUserAw(Await.AsyncAw);
+                    BrowserUser.Load();
+                    BelriniaListView.Load();
+                    BelriniaConnectShow.Load();
+                    
+                }); // doc ready
+            }); // sytenex ready
+        }
+
+        /// <summary>
+        /// The site css, the top margin and the toolbar with the site's buttons.
+        /// </summary>
+        public static void LoadToolbar() {
+            SytenexSite.SytenexReady(() => {
+                // load our css
+                MyCss.AddStyleOnce(typeof(BelriniaSite).FullName, Css.Replace("%ImgPath2%", Project.Config.ImgPath2));
+
                     // reserve a 31px top margin for the toolbar
-                    jQuery.FromObject(Document.Body).CSS(new System.Collections.Dictionary("margin-top", "31px !important"));
-                    jQuery.Select("#logo a").Attribute("href", Project.Config.PlayNexusUrl);
+                    jQuery.FromObject(Document.Body).CSS(new System.Collections.Dictionary("margin-top", "31px"));
                     var sytenexAdmin = new List<string> { 
                         "admin.gamesite.example" };
                     // On the admin host no toolbar or buttons are added; the user and list modules
@@ -57,21 +76,12 @@ namespace DrateVan {
                             BelriniaToolbar.AddOrSetButton("rampage list", "addlist65.png", BelriniaListView.PopUsrList);
                         });
                     
-                        BelriniaToolbar.AddOrSetButton("play nexus home", "PNLogoWithText.png", Project.Config.PlayNexusUrl, "BelriniaHomeTool");
+                        BelriniaToolbar.AddOrSetButton("play nexus home", "PNLogoWithText.png", Project.Config.MelneBexUrl, "BelriniaHomeTool");
                         
                         // Empty placeholder box, keyed by id, that later code can fill by calling
                         // AddOrSetButton with the same key.
                         BelriniaToolbar.AddOrSetButton("FbUserBtn", jQuery.FromHtml("<div></div>"));
                     }
-
-                    FacebookCommon.Load(); 
-
-                    BelriniaUser.LoadUserAw(Await.AsyncAw);
-                    BrowserUser.Load();
-                    BelriniaListView.Load();
-                    BelriniaConnectShow.Load();
-                    
-                }); // doc ready
             }); // sytenex ready
         }
 

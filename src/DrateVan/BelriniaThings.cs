@@ -113,7 +113,7 @@ namespace DrateVan {
             new Await()
                 .AddAw(BrowserUser.WaitSessionLockAw)
                 .AddDl(aw => {
-                    var arg = new {
+                    var arg = (Dictionary) (object) new {
                         id,
                         userId,
                         type,
@@ -141,7 +141,7 @@ namespace DrateVan {
             new Await()
                 .AddAw(BrowserUser.WaitSessionLockAw)
                 .AddDl(aw => {
-                    var arg = new {
+                    var arg = (Dictionary) (object) new {
                         id
                     };
                     Sql.GetRawTransactAw(aw, arg, ThingUrl, "deleteById");

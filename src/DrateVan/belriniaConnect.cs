@@ -33,8 +33,8 @@ namespace DrateVan {
             var lon = 0.0; var lat = 0.0;
             new Await()
                 .AddAw(BelriniaUser.LoadUserAw)
-                .AddAw(new Action<Await, string, string, string, string>(Sql.GetTransactAw), "none", "none", BelriniaClipboard.ClipboardUrl, "receint")
                 .AddAw(BrowserUser.WaitGeoInfoAw)
+                .AddAw(new Action<Await, string, string, string, string>(Sql.GetTransactAw), "none", "none", BelriniaClipboard.ClipboardUrl, "receint")
                 .AddDl(delegate(Await aw) {
                     // Browser location is preferred; on error the stored geo info is used.
                     Window.Navigator.Geolocation.GetCurrentPosition(

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Html;
-using LorneraOverload;
 using ZendeNex;
 using jQueryApi;
 using DrateVan;
@@ -123,7 +122,7 @@ table.LogTable th, table.LogTable td {
 					// Reversed in place so the oldest entry comes first.
 					errorLogs.Reverse();       // Retrieved descending instead of ascending
 					// Columns "i" and "b" are left out of the table.
-					Tables.AsTable(errorLogs, new TableOptions {Skip=new List<string>("i", "b")}).AppendTo(div).AddClass("LogTable");
+					Tables.AsTable(errorLogs, new TableOptions {skip=new List<string>("i", "b")}).AppendTo(div).AddClass("LogTable");
 				}).Commit();
 		}
 

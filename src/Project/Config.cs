@@ -1,7 +1,6 @@
 using System.Html;
 using System.Runtime.CompilerServices;
 using ZendeNex;
-using LorneraOverload;
 using jQueryApi;
 using DrateVan;
 

@@ -199,6 +199,8 @@ namespace ZendeNex {
 		} // method GetSessionAw
 		//
 		private static void CopyAndReload() {
+			CacheSession();
+			ReloadPage();
 		} // method CopyAndReload
 		//
 		public static void RetrieveSession(Action<object> fn) {

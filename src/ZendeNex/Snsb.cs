@@ -153,6 +153,14 @@ namespace ZendeNex
             return (bool) Script.Literal("{0} instanceof jQuery", o);
         } //IsjQueryObject
 
+        /// <summary>
+        /// The window whose document holds el; inside an iframe, the iframe's window.
+        /// </summary>
+        public static WindowInstance JQWin(jQueryObject el)
+        {
+            return (WindowInstance) Script.Literal("{0}[0].ownerDocument.defaultView", el);
+        } //JQWin
+
         public static object ValueList(Dictionary db)
         {
             var vals = new List<object>();

@@ -85,7 +85,7 @@ namespace ZendeNex
 		{
 			switch (Type.GetScriptType(v))
 			{
-				case "object": return "@@object@@" + Rx.FnStringify(v);
+				case "object": return "@@object@@" + Strings.FnStringify(v);
 				default: return v.ToString();
 			}
 		}
@@ -95,7 +95,7 @@ namespace ZendeNex
 		public static object StringValue(string v)
 		{
 			object r; int n;
-			if (Script.Literal("/^@@object@@|^\\{.*\\}$/").Test(v))
+			if (((RegularExpression)Script.Literal("/^@@object@@|^\\{.*\\}$/")).Test(v))
 			{
 				n = v.Substr(0, 1) == "{" ? 0 : 10;
 				try { r = Script.Eval('(' + v.Substr(n) + ')'); }
@@ -154,7 +154,7 @@ namespace ZendeNex
 					cookieEnd = c.Length;
 				}
 
-				return UnescapedValue(c.Substring(i, cookieEnd - i));
+				return UnescapedValue(c.Substring(i, cookieEnd));
 			}
 
 			return null;

@@ -1,5 +1,4 @@
 using System;
-using Script.Utils;
 using System.Collections.Generic;
 using System.Html;
 using System.Runtime.CompilerServices;

@@ -9,7 +9,6 @@ using System.Script.Utils;
 using System.Serialization;
 using Torrador;
 using jQueryApi;
-using ZendeNex.Events;
 
 namespace ZendeNex
 {
