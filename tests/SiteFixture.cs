@@ -12,6 +12,8 @@ public sealed class SiteFixture : IAsyncLifetime {
     public readonly string DataDir = Directory.CreateTempSubdirectory("belrinia-data").FullName;
     public readonly string OutboxDir = Directory.CreateTempSubdirectory("belrinia-outbox").FullName;
     public const string AdminPassword = "test-admin";
+    /// <summary>The loopback address the site listens on (BELRINIA_TEST_IP, else 127.0.0.1).</summary>
+    public static readonly string Ip = Environment.GetEnvironmentVariable("BELRINIA_TEST_IP") ?? "127.0.0.1";
     Process _site;
     IPlaywright _pw;
     public IBrowser Browser;
@@ -28,19 +30,20 @@ public sealed class SiteFixture : IAsyncLifetime {
         psi.Environment["Site__DataFolder"] = DataDir;
         psi.Environment["Site__OutboxFolder"] = OutboxDir;
         psi.Environment["Site__AdminPassword"] = AdminPassword;
+        psi.Environment["Site__Address"] = Ip;
         _site = Process.Start(psi);
         _site.OutputDataReceived += (s, e) => { };
         _site.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine("site: " + e.Data); };
         _site.BeginOutputReadLine();
         _site.BeginErrorReadLine();
         for (var i = 0; ; i++) {
-            try { using var c = new TcpClient(); await c.ConnectAsync("127.0.0.1", 80); break; }
+            try { using var c = new TcpClient(); await c.ConnectAsync(Ip, 80); break; }
             catch when (i < 100) { await Task.Delay(200); }
         }
         _pw = await Playwright.CreateAsync();
         Browser = await _pw.Chromium.LaunchAsync(new BrowserTypeLaunchOptions {
             ExecutablePath = "/usr/bin/chromium", Headless = true,
-            Args = new[] { "--host-resolver-rules=MAP * 127.0.0.1", "--ignore-certificate-errors", "--no-sandbox",
+            Args = new[] { "--host-resolver-rules=MAP * " + Ip, "--ignore-certificate-errors", "--no-sandbox",
                 "--disable-gpu", "--disable-quic", "--no-first-run", "--disable-background-networking",
                 "--disable-component-update", "--disable-sync" } });
     }

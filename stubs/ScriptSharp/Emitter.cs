@@ -77,9 +77,13 @@ class Emitter {
         var members = new List<string>();
         var statics = new List<string>();
         var props = new List<string>();
+        var names = new HashSet<(bool, string)>();
         foreach (var m in t.GetMembers()) {
             if (m.IsImplicitlyDeclared || m is IFieldSymbol { IsConst: true }) continue;
             string name = MemberName(m), owner = m.IsStatic ? full : full + ".prototype";
+            if (m is not IMethodSymbol { MethodKind: not MethodKind.Ordinary } && !names.Add((m.IsStatic, name)) && !names.Contains((m.IsStatic, "." + m.Name)))
+                throw new NotSupportedException($"{t}: two members are both named {name} in JavaScript");
+            names.Add((m.IsStatic, "." + m.Name));
             var syn = m.DeclaringSyntaxReferences.FirstOrDefault()?.GetSyntax();
             ExpressionSyntax init = syn switch {
                 VariableDeclaratorSyntax v => v.Initializer?.Value,
@@ -359,21 +363,15 @@ class Emitter {
     }
 
     string Invoke(InvocationExpressionSyntax inv) {
-        var op = M(inv).GetOperation(inv);
-        IMethodSymbol m;
-        ArgTexts a;
-        bool wrap = false;
-        if (op is IInvocationOperation io) {
-            m = io.TargetMethod;
+        var op = M(inv).GetOperation(inv) as IInvocationOperation;
+        var m = op?.TargetMethod ?? M(inv).GetSymbolInfo(inv).CandidateSymbols.OfType<IMethodSymbol>() // late bound (dynamic)
+            .OrderBy(c => c.Parameters.Length == inv.ArgumentList.Arguments.Count ? 0 : 1).FirstOrDefault();
+        if (m != null && IsScript(m, "Literal")) return "(" + Literal(inv).TrimEnd(' ', ';', '\n', '\r') + ")";
+        var a = new ArgTexts();
+        if (op != null) {
             bool src0 = IsSrc(m.ContainingType), tmpl0 = !src0 && Tmpl(m, false) != null;
-            wrap = tmpl0 || IsScript(m, "Value") || IsScript(m, "Literal");
-            if (IsScript(m, "Literal")) return "(" + Literal(inv).TrimEnd(' ', ';', '\n', '\r') + ")";
-            a = Args(io.Arguments, wrap, !src0 && !tmpl0);
+            a = Args(op.Arguments, tmpl0 || IsScript(m, "Value"), !src0 && !tmpl0);
         } else {
-            m = M(inv).GetSymbolInfo(inv).CandidateSymbols.OfType<IMethodSymbol>()
-                .OrderBy(c => c.Parameters.Length == inv.ArgumentList.Arguments.Count ? 0 : 1).FirstOrDefault();
-            if (m != null && IsScript(m, "Literal")) return "(" + Literal(inv).TrimEnd(' ', ';', '\n', '\r') + ")";
-            a = new ArgTexts();
             foreach (var x in inv.ArgumentList.Arguments) { var t = P(x.Expression); a.Pos.Add(t); a.Flat.Add(t); }
             if (m == null) return P(inv.Expression) + "(" + string.Join(", ", a.Pos) + ")";
         }
@@ -383,12 +381,7 @@ class Emitter {
         var ct = m.ContainingType;
         bool src = IsSrc(ct);
         var tmpl = src ? null : Tmpl(m, false);
-        string thisText = null;
-        if (m.IsExtensionMethod || m.ReducedFrom != null) {
-            if (op is not IInvocationOperation) { thisText = P(recv); }
-            else { thisText = a.Pos[0]; a.Pos.RemoveAt(0); a.Flat.RemoveAt(0); }
-            if (tmpl == null) { a.Pos.Insert(0, thisText); a.Flat.Insert(0, thisText); }
-        } else if (!m.IsStatic) thisText = Target(recv);
+        var thisText = m.IsStatic ? null : Target(recv);
         if (tmpl != null) return Expand(tmpl, thisText, a);
         var args = src ? a.Pos : a.Flat;
         var call = "(" + string.Join(", ", args) + ")";

@@ -16,9 +16,9 @@ var ss = {
     init: function (o, values) { for (var k in values) o[k] = values[k]; return o; },
     // Lambdas and method groups that use this.
     bind: function (o, f) { return f == null ? f : function () { return f.apply(o, arguments); }; },
-    // foreach: arrays and array-likes as they are; any other object as {key, value} pairs.
+    // foreach: arrays and array-likes as they are; any other object as {key, value} pairs (null throws).
     enumerate: function (o) {
-        if (o == null || typeof o.length === 'number' && typeof o !== 'function') return o || [];
+        if (typeof o.length === 'number' && typeof o !== 'function') return o;
         var a = [];
         for (var k in o) a.push({ key: k, value: o[k] });
         return a;

@@ -24,7 +24,8 @@ string dataDir = Folder("DataFolder"), outbox = Folder("OutboxFolder"), modules 
 using var certKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 var cert = X509CertificateLoader.LoadPkcs12(new CertificateRequest("CN=site.example", certKey, HashAlgorithmName.SHA256)
     .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1)).Export(X509ContentType.Pfx), null);
-builder.WebHost.ConfigureKestrel(k => { k.Listen(IPAddress.Loopback, 80); k.Listen(IPAddress.Loopback, 443, l => l.UseHttps(cert)); });
+var ip = IPAddress.Parse(cfg["Address"] ?? "127.0.0.1");
+builder.WebHost.ConfigureKestrel(k => { k.Listen(ip, 80); k.Listen(ip, 443, l => l.UseHttps(cert)); });
 var app = builder.Build();
 
 var storeFile = Path.Combine(dataDir, "store.json");

@@ -54,9 +54,9 @@ namespace jQueryApi {
         public extern jQueryObject Prepend(object content);
         public extern jQueryObject AppendTo(object target);
         public extern jQueryObject PrependTo(object target);
-        public extern string GetText();
+        [ScriptName("text")] public extern string GetText();
         public extern jQueryObject Text(string text);
-        public extern string GetHtml();
+        [ScriptName("html")] public extern string GetHtml();
         public extern jQueryObject Html(string html);
         [ScriptName("val")] public extern string GetValue();
         [ScriptName("val")] public extern jQueryObject Value(string value);
