@@ -44,18 +44,16 @@ namespace ZendeNex
         {
             get
             {
-                // The timestamp is used as the entropy source and is shifted right by four bits
-                // for each character produced.
+                // Each character mixes a random 0 to 15 into the timestamp, which is shifted
+                // right by four bits for each character produced.
                 int d = Date.Now.GetTime();
                 string uuid = "xxxxxxxx-xxxx-4xxx-yxxx-xxxxxxxxxxxx".ReplaceRegex((RegularExpression) Script.Literal("/[xy]/g"), 
                                                                                   c => {
-                                                                                    // The cast binds before the multiply, so
-                                                                                    // Math.Random() becomes 0 and r depends only on d.
-                                                                                    var r = (d + (int)Math.Random()*16)%16;
+                                                                                    var r = (d + RandomOf(15))%16;
                         d = (int) Math.Floor((double) (d/16));
-                        // The "y" position is forced to 8, 9, a or b by keeping the low three bits
+                        // The "y" position is forced to 8, 9, a or b by keeping the low two bits
                         // and setting bit 3, as the version-4 layout requires.
-                        return (c == "x" ? r : ((r & 7) | 8)).ToString(16);
+                        return (c == "x" ? r : ((r & 3) | 8)).ToString(16);
                                                                                         }
                                                                                      );
                 return uuid;

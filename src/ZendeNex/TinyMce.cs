@@ -146,7 +146,7 @@ namespace ZendeNex
       public static void ClearDirty(string editorId)
       {
          object ed = Script.Literal("tinymce.get({0})", editorId);
-         Script.Literal("{0}.startContent = tinymce.trim({0}.getContent({{format : 'raw', no_events : 1}}))", ed);
+         Script.Literal("{0}.startContent = tinymce.trim({0}.getContent({{format : 'raw', no_events : 1}})); {0}.isNotDirty = true", ed);
       }
 
       public static object Focus(string editorId)
