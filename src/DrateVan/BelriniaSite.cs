@@ -29,13 +29,13 @@ namespace DrateVan {
             + "\r\n";
         
         public static void Load() {
+            LoadToolbar();  // first, so the toolbar takes buttons before the modules below add theirs
             SytenexSite.SytenexReady(() => {
                 jQuery.OnDocumentReady(() => {
 
                     // load our config
                     ConfigCommon.Load();
 
-                    LoadToolbar();
                     jQuery.Select("#logo a").Attribute("href", Project.Config.MelneBexUrl);
                     BelriniaFooter.Load();
 

@@ -96,9 +96,9 @@ span.FBUserName {
                 .Click((v) => {
                     // The href is '#', so a click can move the page; the scroll position is saved
                     // and restored on a deferred step.
-                    var scrollTop = jQuery.FromObject(Document.Body).GetScrollTop();
+                    var scrollTop = jQuery.Window.GetScrollTop();
                     Window.Open(url, @"facebook-share-dialog", @"width=626,height=436");
-                    Snsb.Defer(() => jQuery.FromObject(Document.Body).ScrollTop(scrollTop));
+                    Snsb.Defer(() => jQuery.Window.ScrollTop(scrollTop));
                 });
         }
 
