@@ -119,7 +119,7 @@ table.LogTable th, table.LogTable td {
 			new Await().AddAw(LocalExceptions.GetErrorLogsAw).AddDx(aw =>
 				{
 					var errorLogs = (List<Dictionary>) aw.Result;
-					// Reversed in place so the oldest entry comes first.
+					// Reversed in place so the newest entry comes first.
 					errorLogs.Reverse();       // Retrieved descending instead of ascending
 					// Columns "i" and "b" are left out of the table.
 					Tables.AsTable(errorLogs, new TableOptions {skip=new List<string>("i", "b")}).AppendTo(div).AddClass("LogTable");

@@ -156,7 +156,7 @@ namespace ZendeNex {
 		public static void GetGeoInfoAw(Await awp) {
 			if (GeoInfo.ip != null) {
 				awp.Done(GeoInfo);
-			} else jQuery.GetJson("http://freegeoip.net/json/", delegate(object data) {
+			} else jQuery.GetJson("//freegeoip.net/json/", delegate(object data) {
 				BrowserUser.GeoInfo = BrowserUser.Data.geoInfo = (GeoInfo)data;
 				awp.Done(BrowserUser.GeoInfo);
 			}); // call	
