@@ -10,7 +10,7 @@ command -v chromium >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=nonint
 dotnet build stubs/Site -c Release -o out/Site -nologo -v q
 dotnet out/Site/Site.dll & site=$!
 trap 'kill $site' EXIT
-sleep 2
+until (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null; do sleep 0.5; done
 chromium --host-resolver-rules="MAP * 127.0.0.1" --ignore-certificate-errors --no-sandbox \
   --disable-background-networking --disable-component-update --disable-sync --disable-quic \
   --no-first-run --user-data-dir="$(mktemp -d)" "${1:-http://www.site.example/}"

@@ -107,7 +107,7 @@ public class PageHelperTests {
         var page = await _site.OpenAsync();
         Assert.Equal("""[[true,"AfterScrollBottomEv"],[true,"AfterScrollTopEv",true],400,"<tr><th>a</th><th>c</th></tr><tr><td>1</td><td></td></tr><tr><td>2</td><td>3</td></tr>",[150,30],["150px","30px","120px","40px","color: red; font-weight: bold;"],[250,80,120,40,16,20],"rotate(45deg)",["16px",true],1]""", await Eval(page, """
         $("<div style='height:3000px'>").appendTo("body");
-        const low = $("<div style='height:50px'>").appendTo("body"), evs = [];
+        const low = $("<div style='position:absolute;top:2500px;height:50px;width:9px'>").appendTo("body"), evs = [];
         $(document).on("AfterScrollTopEv AfterScrollBottomEv", e => evs.push(e.type));
         const D = ZendeNex.Dom, top = () => D.documentScrollTop(), seen = el => el.offset().top >= top() && el.offset().top + el.outerHeight() <= top() + innerHeight;
         // Scrolled once: a second call on an element in view is done at once.
