@@ -5,9 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 command -v chromium >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq chromium >/dev/null; }
-[ -d node_modules/tinymce ] || npm ci --no-audit --no-fund
 ./build.sh
-dotnet build stubs/Site -c Release -o out/Site -nologo -v q
 dotnet out/Site/Site.dll & site=$!
 trap 'kill $site' EXIT
 until (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null; do sleep 0.5; done

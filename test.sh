@@ -4,7 +4,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 command -v chromium >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq chromium >/dev/null; }
-[ -d node_modules/tinymce ] || npm ci --no-audit --no-fund
 ./build.sh
-dotnet build stubs/Site -c Release -o out/Site -nologo -v q
 dotnet test tests -nologo "$@"
