@@ -192,7 +192,7 @@ div.BelriniaPop.SytenexPopInfo.BelriniaGearPop img.Closer {
 
             var ip = jQuery.Select("#blastEmail");
             // Precedence: text already typed, then the saved "to", then the configured address.
-            ip.Value(Script.Value(ip.GetValue(), (string) _savedData["to"], Project.Config.Email).Trim());
+            ip.Value(Script.Value(ip.GetValue(), (string) _savedData["to"], Project.Config.Email, "").Trim());
         }
 
         private void StoreData(jQueryEvent e)
@@ -218,7 +218,7 @@ div.BelriniaPop.SytenexPopInfo.BelriniaGearPop img.Closer {
                     "to", _savedData["to"],
                     "subject", "play nexus list blast",
                     "content", li))
-                .AddFn(Surface.Spinner, false)
+                .Always(a => Surface.Spinner(false))
                 .Commit();
         }
 

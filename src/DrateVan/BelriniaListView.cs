@@ -322,6 +322,7 @@ div.ListPopBtn img {
             Inform.Trace("BelriniaListView.Close() BEG id = {0}", ListId);
             // The timer is stopped first, so no tick runs between the final save and teardown.
             Stop();
+            TickInterval = 0;
             new Await()
                 .AddAw(StoreDataAsyncAw)
                 .AddDx(a =>
@@ -346,7 +347,7 @@ div.ListPopBtn img {
                 .AddDx(a =>
                        {
                            var plv = GetListById(fromListId);
-                           BelriniaClipboard.Set(clipboardKey, plv.ViewData);
+                           BelriniaClipboard.Set(clipboardKey, Json.Parse(Json.Stringify(plv.ViewData)));
                        })
                 .AddAw(BelriniaClipboard.StoreClipboardAw)
                 .Commit(awp);

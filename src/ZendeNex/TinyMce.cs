@@ -53,7 +53,7 @@ namespace ZendeNex
          })
          .WaitDx(delegate ()
          {
-            return GetEditor(id) != null;
+            return GetEditor(id) != null && Intialized(id);
          })
          .AddAw(BailoutAw, "2")
          .Commit(awp);
