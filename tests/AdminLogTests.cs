@@ -30,12 +30,6 @@ public class AdminLogTests {
         await page.ClickAsync("div.BelriniaPop button:text('OK')");
     }
 
-    internal static JsonNode Store(SiteFixture f) {
-        for (var i = 0; ; i++) // the site may be writing it
-            try { return JsonNode.Parse(File.ReadAllText(Path.Combine(f.DataDir, "store.json"))); }
-            catch (System.Text.Json.JsonException) when (i < 20) { Thread.Sleep(50); }
-    }
-
     [Fact]
     public async Task AdminLogsInAndUsesThePopup() {
         var (page, console) = await Open(DebugOn);
@@ -68,8 +62,8 @@ public class AdminLogTests {
 
         await page.ClickAsync("#AdminPopRepublish");
         await Assertions.Expect(page.Locator("div.BelriniaPop")).ToContainTextAsync("Home page published");
-        Assert.Contains("<title>Site Example</title>", (string)Store(f)["pages"]["home"]["html"]);
-        var builds = Store(f)["builds"].AsArray().Select(b => (string)b["cmd"]).ToList();
+        Assert.Contains("<title>Site Example</title>", (string)f.Store()["pages"]["home"]["html"]);
+        var builds = f.Store()["builds"].AsArray().Select(b => (string)b["cmd"]).ToList();
         Assert.Equal(new[] { "copyToChildren", "copyToLove", "storeHomePage" }, builds.TakeLast(3));
 
         await page.EvaluateAsync("() => { ZendeNex.Pop.closeAll(); Config.adminPop(); }");
@@ -89,12 +83,12 @@ public class AdminLogTests {
 
         // Republish without admin: site.build.php refuses, so no confirmation and no home page.
         await page.EvaluateAsync("() => Config.adminPop()");
-        var home = Store(f)["pages"]?["home"]?["stored"]?.ToString();
+        var home = f.Store()["pages"]?["home"]?["stored"]?.ToString();
         var answer = await page.RunAndWaitForResponseAsync(() => page.EvaluateAsync(
             "() => new Promise(r => { $(document).one('ajaxComplete', () => setTimeout(r)); $('#AdminPopRepublish').click(); })"), "**/site.build.php");
         Assert.Contains("wrong admin password", await answer.TextAsync());
         Assert.Equal(0, await page.Locator("div.BelriniaPop").CountAsync());
-        Assert.Equal(home, Store(f)["pages"]?["home"]?["stored"]?.ToString());
+        Assert.Equal(home, f.Store()["pages"]?["home"]?["stored"]?.ToString());
     }
 
     [Fact]
@@ -128,7 +122,7 @@ public class AdminLogTests {
             "caller() Error: AjaxEx: job9 ajax: (500) Server Error\nmore (LOGGED=true)", "job9 ctx : Error: job9 raw", "job9 inform 1" }, entries);
         for (var i = 0; i < 100 && Sent().Length < 4; i++) await Task.Delay(50);
         Assert.Equal(entries.Order(), Sent().Order()); // sent in parallel
-        string[] Sent() => (Store(f)["log"]?.AsArray() ?? new JsonArray()).Select(l => (string)l["Data"]).Where(d => d.Contains("job9")).ToArray();
+        string[] Sent() => (f.Store()["log"]?.AsArray() ?? new JsonArray()).Select(l => (string)l["Data"]).Where(d => d.Contains("job9")).ToArray();
     }
 
     [Fact]

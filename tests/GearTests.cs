@@ -78,7 +78,7 @@ public class GearTests(SiteFixture f) {
         Assert.Empty(errors);
         await page.FillAsync("#blastEmail", "fail@example.com");
         await page.ClickAsync("#BelriniaBlast button.email");
-        await ListHelp.Until(() => Task.FromResult(ListHelp.Store(f)?["log"]?.AsArray().Any(e => ((string)e["Data"]).StartsWith("Error sending mail")) == true),
+        await ListHelp.Until(() => Task.FromResult(f.Store()?["log"]?.AsArray().Any(e => ((string)e["Data"]).StartsWith("Error sending mail")) == true),
                              () => "the send error in the log");
         await Expect(page.Locator("#HiderSpinner")).ToHaveCountAsync(0);
         Assert.Null(MailTo("fail@example.com"));

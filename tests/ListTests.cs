@@ -12,14 +12,7 @@ static class ListHelp {
 window.view = (id, o) => { if (!window.tinymce) ZendeNex.TinyMce.preload();
   return run(BelriniaListView.initAw, id, $(""<div id='h_"" + id + ""' style='margin-left:150px'>"").appendTo('body'), v => Object.assign(v, o)); };";
 
-    public static JsonNode Store(SiteFixture f) {
-        var p = Path.Combine(f.DataDir, "store.json");
-        for (var i = 0; ; i++)
-            try { return File.Exists(p) ? JsonNode.Parse(File.ReadAllText(p)) : null; }
-            catch (Exception) when (i < 20) { Thread.Sleep(50); }
-    }
-
-    public static JsonNode Record(SiteFixture f, string key) => Store(f)?["tables"]?["clipboard"]?["none"]?[key]?["content"];
+    public static JsonNode Record(SiteFixture f, string key) => f.Store()?["tables"]?["clipboard"]?["none"]?[key]?["content"];
 
     /// <summary>The visitor's clipboard as stubs/Site stored it, or null when there is no record.</summary>
     public static async Task<JsonNode> ClipAsync(SiteFixture f, IPage page) {

@@ -15,7 +15,7 @@ public class RecordsTests {
         "() => new Promise(r => { var aw = new ZendeNex.Await(), out = {}, S = ZendeNex.Sql, T = DrateVan.ThingType; " + steps +
         "; aw.addDx(a => r(JSON.stringify(out))).commit(); })"));
 
-    JsonNode Table(string table) => AdminLogTests.Store(f)["tables"]?[table];
+    JsonNode Table(string table) => f.Store()["tables"]?[table];
 
     static List<string> Posts(IPage page, string endpoint) {
         var posts = new List<string>();

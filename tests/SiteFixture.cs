@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Text.Json.Nodes;
 using Microsoft.Playwright;
 using Xunit;
 
@@ -57,6 +58,14 @@ public sealed class SiteFixture : IAsyncLifetime {
         page.Console += (_, m) => { if (m.Type == "error") Console.Error.WriteLine("page: " + m.Text); };
         await page.GotoAsync(url);
         return page;
+    }
+
+    /// <summary>stubs/Site's store as saved, or null before its first write.</summary>
+    public JsonNode Store() {
+        var p = Path.Combine(DataDir, "store.json");
+        for (var i = 0; ; i++) // the site may be writing it
+            try { return File.Exists(p) ? JsonNode.Parse(File.ReadAllText(p)) : null; }
+            catch (Exception) when (i < 20) { Thread.Sleep(50); }
     }
 
     public async Task DisposeAsync() {
