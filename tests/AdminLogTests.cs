@@ -95,12 +95,18 @@ public class AdminLogTests {
     public async Task SessionAnswerWithReloadReloadsKeepingTheSession() {
         var ctx = await f.Browser.NewContextAsync(new() { IgnoreHTTPSErrors = true });
         const string key = "5e55105e55105e55105e55105e55105e55105e55";
-        await ctx.RouteAsync("**/file.session.php*", r => r.FulfillAsync(new() { ContentType = "application/json",
-            Body = "{\"admin\":false,\"key\":\"" + key + "\",\"passkey\":\"p\",\"reload\":true,\"result\":true,\"version\":1}" }), new() { Times = 1 });
+        var calls = 0; var answer = new TaskCompletionSource();
+        await ctx.RouteAsync("**/file.session.php*", async r => {
+            if (++calls > 1) { await answer.Task; await r.ContinueAsync(); return; }
+            await r.FulfillAsync(new() { ContentType = "application/json",
+                Body = "{\"admin\":false,\"key\":\"" + key + "\",\"passkey\":\"p\",\"reload\":true,\"result\":true,\"version\":1}" });
+        });
         var page = await f.OpenAsync(context: ctx, initScript: "sessionStorage.loads = +(sessionStorage.loads || 0) + 1");
+        // The reloaded page starts from the session kept in its cookie, before the server answers again.
         await page.WaitForFunctionAsync("() => sessionStorage.loads == 2 && window.BrowserUser && BrowserUser.session.key");
-        Assert.Equal(key, await page.EvaluateAsync<string>("() => BrowserUser.session.key"));
+        Assert.Equal(new[] { key, "p" }, await page.EvaluateAsync<string[]>("() => [BrowserUser.session.key, BrowserUser.session.passkey]"));
         Assert.Contains(await ctx.CookiesAsync(), c => c.Name == "BelriniaSession" && c.Value.Contains(key));
+        answer.SetResult();
     }
 
     [Fact]
