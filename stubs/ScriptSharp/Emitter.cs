@@ -16,7 +16,6 @@ class Emitter {
     readonly List<INamedTypeSymbol> types = new();
     StringBuilder sb = new();
     int depth, tmp;
-    string catchVar;
 
     class ArgTexts { public List<string> Pos = new(), Flat = new(); }
 
@@ -113,11 +112,8 @@ class Emitter {
             }
         }
         var bt = t.BaseType != null && IsSrc(t.BaseType) ? TypeRef(t.BaseType) : null;
-        if (cs?.Initializer != null) {
-            var op = (IInvocationOperation)M(cs).GetOperation(cs.Initializer);
-            var who = cs.Initializer.IsKind(SyntaxKind.ThisConstructorInitializer) ? full : bt;
-            if (who != null) pro.Add($"{who}.call(" + string.Join(", ", new[] { "this" }.Concat(Args(op.Arguments, false, false).Pos)) + ");");
-        } else if (bt != null) pro.Add($"{bt}.call(this);");
+        if (cs?.Initializer != null) throw Unsupported(cs.Initializer);
+        if (bt != null) pro.Add($"{bt}.call(this);");
         var ctorFn = $"function {simple}({(ctor == null ? "" : Params(ctor.Parameters))}) "
             + Body((SyntaxNode)cs?.Body ?? cs?.ExpressionBody, true, pro);
         Line($"{decl}{full} = {ctorFn};");
@@ -210,7 +206,7 @@ class Emitter {
             case BreakStatementSyntax: Line("break;"); break;
             case ContinueStatementSyntax: Line("continue;"); break;
             case EmptyStatementSyntax: break;
-            case ThrowStatementSyntax th: Line($"throw {(th.Expression != null ? Expr(th.Expression) : catchVar ?? "$e")};"); break;
+            case ThrowStatementSyntax th when th.Expression != null: Line($"throw {Expr(th.Expression)};"); break;
             case IfStatementSyntax i:
                 Line($"if ({Expr(i.Condition)}) {{");
                 Nested(i.Statement);
@@ -228,13 +224,6 @@ class Emitter {
                 Line("}");
                 break;
             case WhileStatementSyntax w: Line($"while ({Expr(w.Condition)}) {{"); Nested(w.Statement); Line("}"); break;
-            case DoStatementSyntax d: Line("do {"); Nested(d.Statement); Line($"}} while ({Expr(d.Condition)});"); break;
-            case ForStatementSyntax f:
-                var fi = f.Declaration != null ? Vars(f.Declaration) : string.Join(", ", f.Initializers.Select(Expr));
-                Line($"for ({fi}; {(f.Condition == null ? "" : Expr(f.Condition))}; {string.Join(", ", f.Incrementors.Select(Expr))}) {{");
-                Nested(f.Statement);
-                Line("}");
-                break;
             case ForEachStatementSyntax fe:
                 var n = ++tmp;
                 Line($"for (var $i{n} = 0, $a{n} = ss.enumerate({Expr(fe.Expression)}); $i{n} < $a{n}.length; $i{n}++) {{");
@@ -260,12 +249,9 @@ class Emitter {
                 Nested(t.Block);
                 if (t.Catches.Count > 0) {
                     var c = t.Catches[0];
-                    var save = catchVar;
                     var nm = c.Declaration?.Identifier.ValueText;
-                    catchVar = string.IsNullOrEmpty(nm) ? "$e" : Id(nm);
-                    Line($"}} catch ({catchVar}) {{");
+                    Line($"}} catch ({(string.IsNullOrEmpty(nm) ? "$e" : Id(nm))}) {{");
                     Nested(c.Block);
-                    catchVar = save;
                 }
                 if (t.Finally != null) { Line("} finally {"); Nested(t.Finally.Block); }
                 Line("}");
@@ -298,7 +284,6 @@ class Emitter {
                     + ": " + Expr(d.Expression))) + " }";
             case ArrayCreationExpressionSyntax ac:
                 return ac.Initializer != null ? Arr(ac.Initializer) : $"new Array({Expr(ac.Type.RankSpecifiers[0].Sizes[0])})";
-            case ImplicitArrayCreationExpressionSyntax ia: return Arr(ia.Initializer);
             case InitializerExpressionSyntax ie when ie.IsKind(SyntaxKind.ArrayInitializerExpression): return Arr(ie);
             case AnonymousFunctionExpressionSyntax f: return Lambda(f);
             case AssignmentExpressionSyntax a: return Assignment(a);
@@ -307,10 +292,6 @@ class Emitter {
             case PostfixUnaryExpressionSyntax po: return Expr(po.Operand) + po.OperatorToken.Text;
             case ConditionalExpressionSyntax ce: return $"{Expr(ce.Condition)} ? {Expr(ce.WhenTrue)} : {Expr(ce.WhenFalse)}";
             case TypeOfExpressionSyntax to: return TypeRef(M(to).GetTypeInfo(to.Type).Type);
-            case DefaultExpressionSyntax or LiteralExpressionSyntax: return "null";
-            case InterpolatedStringExpressionSyntax istr:
-                return "(\"\"" + string.Concat(istr.Contents.Select(c => " + " + (c is InterpolationSyntax i ? P(i.Expression)
-                    : Str(((InterpolatedStringTextSyntax)c).TextToken.ValueText.Replace("{{", "{").Replace("}}", "}"))))) + ")";
         }
         throw Unsupported(e);
     }
@@ -322,7 +303,7 @@ class Emitter {
         while (x is CastExpressionSyntax c) x = c.Expression;
         bool prim = x is SimpleNameSyntax or MemberAccessExpressionSyntax or InvocationExpressionSyntax or ElementAccessExpressionSyntax
             or ParenthesizedExpressionSyntax or ThisExpressionSyntax or ObjectCreationExpressionSyntax or LiteralExpressionSyntax or TypeOfExpressionSyntax
-            or ArrayCreationExpressionSyntax or ImplicitArrayCreationExpressionSyntax or AnonymousObjectCreationExpressionSyntax;
+            or ArrayCreationExpressionSyntax or AnonymousObjectCreationExpressionSyntax;
         return prim && !(receiver && Regex.IsMatch(t, @"^[-+\d.]")) ? t : "(" + t + ")";
     }
 
@@ -335,12 +316,11 @@ class Emitter {
             case IMethodSymbol m: return MethodRef(m, recv);
             case IFieldSymbol or IPropertySymbol: return Member(s, recv);
             case INamedTypeSymbol t: return TypeRef(t);
- case null when recv != null: return P(recv, true) + "." + Camel(n.Identifier.ValueText); // dynamic
         }
         throw Unsupported(n);
     }
 
-    string Target(ExpressionSyntax recv) => recv == null || recv is BaseExpressionSyntax ? "this" : P(recv, true);
+    string Target(ExpressionSyntax recv) => recv == null ? "this" : P(recv, true);
 
     string Member(ISymbol s, ExpressionSyntax recv) {
         var t = s.ContainingType;
@@ -357,24 +337,16 @@ class Emitter {
     string MethodRef(IMethodSymbol m, ExpressionSyntax recv) {
         var t = m.ContainingType;
         if (m.IsStatic) return (IsSrc(t) ? null : Attr(m, "ScriptAlias")) ?? TypeRef(t) + "." + MemberName(m);
-        if (recv is BaseExpressionSyntax) return $"ss.bind(this, {TypeRef(t)}.prototype.{MemberName(m)})";
         var target = Target(recv);
         return $"ss.bind({target}, {target}.{MemberName(m)})";
     }
 
     string Invoke(InvocationExpressionSyntax inv) {
-        var op = M(inv).GetOperation(inv) as IInvocationOperation;
-        var m = op?.TargetMethod ?? M(inv).GetSymbolInfo(inv).CandidateSymbols.OfType<IMethodSymbol>() // late bound (dynamic)
-            .OrderBy(c => c.Parameters.Length == inv.ArgumentList.Arguments.Count ? 0 : 1).FirstOrDefault();
-        if (m != null && IsScript(m, "Literal")) return "(" + Literal(inv).TrimEnd(' ', ';', '\n', '\r') + ")";
-        var a = new ArgTexts();
-        if (op != null) {
-            bool src0 = IsSrc(m.ContainingType), tmpl0 = !src0 && Tmpl(m, false) != null;
-            a = Args(op.Arguments, tmpl0 || IsScript(m, "Value"), !src0 && !tmpl0);
-        } else {
-            foreach (var x in inv.ArgumentList.Arguments) { var t = P(x.Expression); a.Pos.Add(t); a.Flat.Add(t); }
-            if (m == null) return P(inv.Expression) + "(" + string.Join(", ", a.Pos) + ")";
-        }
+        var op = M(inv).GetOperation(inv) as IInvocationOperation ?? throw Unsupported(inv);
+        var m = op.TargetMethod;
+        if (IsScript(m, "Literal")) return "(" + Literal(inv).TrimEnd(' ', ';', '\n', '\r') + ")";
+        bool src0 = IsSrc(m.ContainingType), tmpl0 = !src0 && Tmpl(m, false) != null;
+        var a = Args(op.Arguments, tmpl0 || IsScript(m, "Value"), !src0 && !tmpl0);
         if (m.MethodKind == MethodKind.DelegateInvoke) return P(inv.Expression) + "(" + string.Join(", ", a.Pos) + ")";
         if (IsScript(m, "Value")) return "(" + string.Join(" || ", a.Flat) + ")";
         var recv = inv.Expression is MemberAccessExpressionSyntax ma ? ma.Expression : null;
@@ -386,8 +358,6 @@ class Emitter {
         var args = src ? a.Pos : a.Flat;
         var call = "(" + string.Join(", ", args) + ")";
         if (m.IsStatic) return ((src ? null : Attr(m, "ScriptAlias")) ?? TypeRef(ct) + "." + MemberName(m)) + call;
-        if (recv is BaseExpressionSyntax)
-            return $"{TypeRef(ct)}.prototype.{MemberName(m)}.call(" + string.Join(", ", new[] { "this" }.Concat(args)) + ")";
         return thisText + "." + MemberName(m) + call;
     }
 
@@ -491,17 +461,10 @@ class Emitter {
     string New(ObjectCreationExpressionSyntax oc) {
         var op = M(oc).GetOperation(oc);
         if (op is IDelegateCreationOperation) return Expr(oc.ArgumentList.Arguments[0].Expression);
-        IMethodSymbol ctor;
-        ArgTexts a;
-        if (op is IObjectCreationOperation co) {
-            ctor = co.Constructor;
-            bool src0 = IsSrc(ctor.ContainingType), tmpl0 = !src0 && Tmpl(ctor, false) != null;
-            a = Args(co.Arguments, tmpl0, !src0 && !tmpl0);
-        } else {
-            ctor = M(oc).GetSymbolInfo(oc).CandidateSymbols.OfType<IMethodSymbol>().FirstOrDefault() ?? throw Unsupported(oc);
-            a = new ArgTexts();
-            foreach (var x in oc.ArgumentList?.Arguments ?? default) { var t = P(x.Expression); a.Pos.Add(t); a.Flat.Add(t); }
-        }
+        if (op is not IObjectCreationOperation co) throw Unsupported(oc);
+        var ctor = co.Constructor;
+        bool src0 = IsSrc(ctor.ContainingType), tmpl0 = !src0 && Tmpl(ctor, false) != null;
+        var a = Args(co.Arguments, tmpl0, !src0 && !tmpl0);
         var type = ctor.ContainingType;
         string text;
         if (IsSrc(type)) text = $"new {TypeRef(type)}({string.Join(", ", a.Pos)})";
@@ -515,9 +478,8 @@ class Emitter {
         if (init.IsKind(SyntaxKind.ObjectInitializerExpression)) {
             var obj = "{ " + string.Join(", ", init.Expressions.Select(x => {
                 var asg = (AssignmentExpressionSyntax)x;
-                if (asg.Right is InitializerExpressionSyntax) throw Unsupported(x);
-                return (asg.Left is ImplicitElementAccessSyntax ie ? Key(ie.ArgumentList.Arguments[0].Expression) : MemberName(Sym(asg.Left)))
-                    + ": " + Expr(asg.Right);
+                if (asg.Right is InitializerExpressionSyntax || asg.Left is ImplicitElementAccessSyntax) throw Unsupported(x);
+                return MemberName(Sym(asg.Left)) + ": " + Expr(asg.Right);
             })) + " }";
             return text == "{}" ? obj : $"ss.init({text}, {obj})";
         }
@@ -540,7 +502,7 @@ class Emitter {
             _ => throw Unsupported(f) };
         var fn = $"function ({string.Join(", ", ps.Select(p => Id(p.Identifier.ValueText)))}) "
             + Body(f.Body, (Sym(f) as IMethodSymbol)?.ReturnsVoid ?? false);
-        bool usesThis = f.DescendantNodes().Any(x => x is ThisExpressionSyntax or BaseExpressionSyntax || x is SimpleNameSyntax n && ImplicitThis(n));
+        bool usesThis = f.DescendantNodes().Any(x => x is ThisExpressionSyntax || x is SimpleNameSyntax n && ImplicitThis(n));
         return usesThis ? $"ss.bind(this, {fn})" : fn;
     }
 

@@ -27,9 +27,7 @@ static class Program {
         }
         if (errors.Count > 0) return 1;
         var declTrees = new HashSet<SyntaxTree>(trees.Skip(sources.Count));
-        // The runtime: runtime.js, then every decl/*.js (what the declarations' templates call).
-        var runtime = string.Concat(new[] { Path.Combine(AppContext.BaseDirectory, "runtime.js") }
-            .Concat(Directory.GetFiles(declDir, "*.js").OrderBy(f => f)).Select(f => File.ReadAllText(f) + "\n"));
+        var runtime = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "runtime.js")) + "\n";
         try {
             File.WriteAllText(args[0], Emitter.Emit(compilation, trees.Take(sources.Count).ToList(), declTrees, runtime));
         } catch (NotSupportedException e) {

@@ -33,7 +33,7 @@ var ss = {
     // Type.GetType / Type.FullName.
     getType: function (o) { return o == null ? null : o.constructor; },
     typeName: function (t) { return t == null ? null : t.__typeName || t.name; },
-    // Dictionary("k1", v1, "k2", v2, ..) and its Count / Clear / Keys.
+    // Dictionary("k1", v1, "k2", v2, ..) and its Count / Clear.
     dict: function () {
         var d = {};
         for (var i = 0; i + 1 < arguments.length; i += 2) d[arguments[i]] = arguments[i + 1];
@@ -52,19 +52,12 @@ var ss = {
             return v == null ? '' : String(v);
         });
     },
-    // Date.Format with .NET-style custom formats: yyyy yy MM M dd d HH H hh h mm m ss s fff tt zzz zz z.
+    // Date.Format with the .NET custom formats src/ uses: hh mm tt zzz.
     formatDate: function (d, f) {
-        var pad = function (n, w) { n = String(n); while (n.length < w) n = '0' + n; return n; };
-        var H = d.getHours(), o = -d.getTimezoneOffset(), oh = Math.floor(Math.abs(o) / 60), sg = o < 0 ? '-' : '+';
-        var v = {
-            yyyy: d.getFullYear(), yy: pad(d.getFullYear() % 100, 2), MM: pad(d.getMonth() + 1, 2), M: d.getMonth() + 1,
-            dd: pad(d.getDate(), 2), d: d.getDate(), HH: pad(H, 2), H: H, hh: pad(H % 12 || 12, 2), h: H % 12 || 12,
-            mm: pad(d.getMinutes(), 2), m: d.getMinutes(), ss: pad(d.getSeconds(), 2), s: d.getSeconds(),
-            fff: pad(d.getMilliseconds(), 3), tt: H < 12 ? 'AM' : 'PM',
-            zzz: sg + pad(oh, 2) + ':' + pad(Math.abs(o) % 60, 2), zz: sg + pad(oh, 2), z: sg + oh
-        };
-        return String(f).replace(/yyyy|yy|MM|M|dd|d|HH|H|hh|h|mm|m|ss|s|fff|tt|zzz|zz|z|'[^']*'/g, function (t) {
-            return t in v ? v[t] : t.slice(1, -1);
-        });
+        var pad = function (n) { return (n < 10 ? '0' : '') + n; };
+        var H = d.getHours(), o = -d.getTimezoneOffset(), a = Math.abs(o);
+        var v = { hh: pad(H % 12 || 12), mm: pad(d.getMinutes()), tt: H < 12 ? 'AM' : 'PM',
+            zzz: (o < 0 ? '-' : '+') + pad(Math.floor(a / 60)) + ':' + pad(a % 60) };
+        return String(f).replace(/hh|mm|tt|zzz/g, function (t) { return v[t]; });
     }
 };

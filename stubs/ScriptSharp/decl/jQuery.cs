@@ -31,7 +31,6 @@ namespace jQueryApi {
 
     [ScriptName("jQuery")]
     public class jQueryObject {
-        protected extern jQueryObject();
         public extern Element this[int index] { get; }
         public extern int Length { get; }
         [ScriptTemplate("{this}")] public extern T Plugin<T>() where T : jQueryObject;
@@ -142,6 +141,5 @@ namespace jQueryApi.UI {
 }
 
 namespace jQueryApi.UI.Widgets {
-    // Placeholder: src/ imports this namespace but uses nothing from it.
-    internal static class WidgetsPlaceholder { }
+    // src/ imports this namespace but uses nothing from it.
 }

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 
 namespace System {
     public class Object {
-        public extern Object();
         public extern virtual string ToString();
         [ScriptTemplate("ss.getType({this})")] public extern Type GetType();
     }
@@ -23,7 +22,6 @@ namespace System {
     public struct Double {
         [ScriptAlias("parseFloat")] public extern static double Parse(string s);
     }
-    public interface IDisposable { void Dispose(); }
     public abstract class Array {
         public extern int Length { get; }
     }
@@ -31,9 +29,8 @@ namespace System {
     public abstract class MulticastDelegate : Delegate { }
     public abstract class Attribute { }
     public enum AttributeTargets {
-        Assembly = 1, Module = 2, Class = 4, Struct = 8, Enum = 16, Constructor = 32, Method = 64, Property = 128,
-        Field = 256, Event = 512, Interface = 1024, Parameter = 2048, Delegate = 4096, ReturnValue = 8192,
-        GenericParameter = 16384, All = 32767
+        Class = 4, Struct = 8, Enum = 16, Constructor = 32, Method = 64, Interface = 1024, Parameter = 2048, Delegate = 4096,
+        All = 32767
     }
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class AttributeUsageAttribute : Attribute {
@@ -96,9 +93,7 @@ namespace System {
         public extern static double Floor(double x);
         public extern static double Round(double x);
         public extern static int Max(int a, int b);
-        public extern static double Max(double a, double b);
         public extern static int Min(int a, int b);
-        public extern static double Min(double a, double b);
         public extern static double Random();
     }
 
@@ -115,7 +110,6 @@ namespace System {
     public delegate void Action<T>(T a);
     public delegate void Action<T1, T2>(T1 a, T2 b);
     public delegate void Action<T1, T2, T3>(T1 a, T2 b, T3 c);
-    public delegate void Action<T1, T2, T3, T4>(T1 a, T2 b, T3 c, T4 d);
     public delegate void Action<T1, T2, T3, T4, T5>(T1 a, T2 b, T3 c, T4 d, T5 e);
     public delegate TResult Func<TResult>();
     public delegate TResult Func<T, TResult>(T a);
@@ -179,8 +173,7 @@ namespace System.Collections {
 }
 
 namespace System.Collections.Generic {
-    public interface IEnumerable<T> : IEnumerable { new IEnumerator<T> GetEnumerator(); }
-    public interface IEnumerator<T> : IEnumerator, IDisposable { new T Current { get; } }
+    public interface IEnumerator<T> : IEnumerator { new T Current { get; } }
 
     public struct KeyValuePair<TKey, TValue> {
         public extern TKey Key { get; }
@@ -189,7 +182,7 @@ namespace System.Collections.Generic {
 
     // A JavaScript array.
     [ScriptName("Array")]
-    public sealed class List<T> : IEnumerable<T> {
+    public sealed class List<T> : IEnumerable {
         public extern List();
         [ScriptTemplate("[].concat({*})")] public extern List(params T[] items);
         public extern T this[int index] { get; set; }
@@ -203,21 +196,18 @@ namespace System.Collections.Generic {
 
     // A plain JavaScript object.
     [ScriptName("Object")]
-    public sealed class Dictionary<TKey, TValue> : global::Dictionary, IEnumerable<KeyValuePair<TKey, TValue>> {
-        public extern Dictionary();
+    public sealed class Dictionary<TKey, TValue> : global::Dictionary {
         public extern TValue this[TKey key] { get; set; }
         [ScriptTemplate("ss.count({this})")] public extern int Count { get; }
         [ScriptTemplate("{this}[{0}] = {1}")] public extern void Add(TKey key, TValue value);
         [ScriptTemplate("delete {this}[{0}]")] public extern void Remove(TKey key);
         [ScriptTemplate("ss.clearKeys({this})")] public extern void Clear();
         public extern new IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator();
-        extern IEnumerator IEnumerable.GetEnumerator();
     }
 }
 
 namespace System.Script.Utils {
-    // Placeholder: src/ imports this namespace but uses nothing from it.
-    internal static class UtilsPlaceholder { }
+    // src/ imports this namespace but uses nothing from it.
 }
 
 namespace System.Reflection {
