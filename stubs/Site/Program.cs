@@ -33,16 +33,12 @@ var store = File.Exists(storeFile) ? JsonNode.Parse(File.ReadAllText(storeFile))
 var plain = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 var indented = new JsonSerializerOptions(plain) { WriteIndented = true };
 long lastStamp = 0;
-var fbUser = new JsonObject { ["id"] = "100001234567890", ["name"] = "Pat Tester", ["first_name"] = "Pat", ["last_name"] = "Tester",
-    ["email"] = "pat.tester@site.example", ["username"] = "pat.tester", ["link"] = "https://www.facebook.com/pat.tester",
-    ["locale"] = "en_US", ["gender"] = "female", ["updated_time"] = "2013-06-01T12:00:00+0000" };
+var fbUser = new JsonObject { ["id"] = "100001234567890", ["name"] = "Pat Tester", ["email"] = "pat.tester@site.example" };
 var sdk = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "fb-sdk.js")).Replace("FB_USER", fbUser.ToJsonString(plain));
-const string Picture = "<svg xmlns='http://www.w3.org/2000/svg' width='50' height='50'><rect width='50' height='50' fill='#3b5998'/>" +
-    "<circle cx='25' cy='19' r='10' fill='#fff'/><ellipse cx='25' cy='48' rx='17' ry='14' fill='#fff'/></svg>";
 const string Blank = "<!DOCTYPE html><html><head><title></title></head><body></body></html>";
-var gif = Convert.FromBase64String("R0lGODlhAQABAIAAANDQ0AAAACwAAAAAAQABAAACAkQBADs="); // missing images: one light-grey pixel
+var gif = Convert.FromBase64String("R0lGODlhAQABAIAAANDQ0AAAACwAAAAAAQABAAACAkQBADs="); // pictures and missing images: one light-grey pixel
 var types = new FileExtensionContentTypeProvider();
-string[] siteHosts = { "www.site.example", "site.example", "blogs.site.example", "admin.gamesite.example" };
+string[] siteHosts = { "www.site.example", "blogs.site.example", "admin.gamesite.example" };
 
 app.Run(async c => {
     c.Response.Headers.AccessControlAllowOrigin = "*";
@@ -54,7 +50,7 @@ app.Run(async c => {
         "ajax.googleapis.com" when path.StartsWith("/ajax/libs/jquery/") => FileIn(Path.Combine(modules, "jquery", "dist"), After(path, 4)),
         "connect.facebook.net" when path.EndsWith("/all.js") => Results.Text(sdk, "text/javascript"),
         "graph.facebook.com" => Graph(c, path.Trim('/').Split('/')),
-        "freegeoip.net" when path.StartsWith("/json") => Answer(Geo(c), c.Request.Query["callback"]),
+        "freegeoip.net" when path.StartsWith("/json") => Answer(Geo(c)),
         _ when siteHosts.Contains(host) => await Site(c, path),
         _ => Missing(path, 200)
     };
@@ -71,16 +67,16 @@ IResult FileIn(string dir, string rel) {
 }
 
 IResult Missing(string path, int status) =>
-    new[] { ".png", ".gif", ".jpg", ".jpeg", ".ico", ".svg", ".webp", ".bmp" }.Contains(Path.GetExtension(path).ToLowerInvariant())
+    new[] { ".png", ".gif", ".ico" }.Contains(Path.GetExtension(path).ToLowerInvariant())
         ? Results.Bytes(gif, "image/gif") : Results.Content(Blank, "text/html", null, status);
 
 IResult Answer(JsonObject o, string cb = null) => string.IsNullOrEmpty(cb)
     ? Results.Text(o.ToJsonString(plain), "application/json") : Results.Text($"{cb}({o.ToJsonString(plain)});", "text/javascript");
 
 IResult Graph(HttpContext c, string[] seg) {
-    if (seg.Length == 2 && seg[1] == "picture") return Results.Text(Picture, "image/svg+xml");
-    var o = seg.Length == 1 && (seg[0] == "me" || seg[0] == (string)fbUser["id"]) ? fbUser.DeepClone().AsObject()
-        : new JsonObject { ["error"] = new JsonObject { ["message"] = "Unsupported get request.", ["type"] = "GraphMethodException", ["code"] = 100 } };
+    if (seg.Length == 2 && seg[1] == "picture") return Results.Bytes(gif, "image/gif");
+    var o = seg.Length == 1 && seg[0] == (string)fbUser["id"] ? fbUser.DeepClone().AsObject()
+        : new JsonObject { ["error"] = new JsonObject { ["message"] = "Unsupported get request." } };
     return Answer(o, c.Request.Query["callback"]);
 }
 
@@ -88,7 +84,7 @@ JsonObject Geo(HttpContext c) {
     var o = new JsonObject();
     foreach (var s in cfg.GetSection("Location").GetChildren())
         o[s.Key] = s.Key is "latitude" or "longitude" ? double.Parse(s.Value!, CultureInfo.InvariantCulture) : s.Value;
-    o["ip"] ??= c.Connection.RemoteIpAddress?.ToString();
+    o["ip"] = c.Connection.RemoteIpAddress?.ToString();
     return o;
 }
 
@@ -112,24 +108,24 @@ async Task<IResult> Site(HttpContext c, string path) {
 // The sql endpoints: records of a table by partitionKey and rowKey, each {content, lastCache}, where
 // lastCache is the write's stamp (milliseconds, rising with every write).
 IResult Transact(string table, Func<string, string> f) {
-    string tr = f("transact"), pk = Key(f("partitionKey")), rk = Key(f("rowKey"));
+    string tr = f("transact"), pk = f("partitionKey") ?? "", rk = f("rowKey") ?? "";
     var tbl = Sub(Sub(store, "tables"), table);
     var rec = (tbl[pk] as JsonObject)?[rk] as JsonObject;
     long stamp = rec == null ? 0 : (long)rec["lastCache"]!;
     var all = tbl.SelectMany(p => p.Value!.AsObject().Select(r => (part: p.Value.AsObject(), key: r.Key, content: r.Value!["content"], obj: r.Value["content"] as JsonObject, stamp: (long)r.Value["lastCache"]!))).ToList();
     switch (tr) {
         case "insert":
-            Sub(tbl, pk)[rk] = new JsonObject { ["content"] = Content(f("content64")), ["lastCache"] = stamp = Stamp() };
-            return Saved(new() { ["result"] = true, ["lastCache"] = stamp });
+            Sub(tbl, pk)[rk] = new JsonObject { ["content"] = Content(f("content64")), ["lastCache"] = Stamp() };
+            return Saved(new() { ["result"] = true });
         case "delete": return Saved(new() { ["result"] = (tbl[pk] as JsonObject)?.Remove(rk) == true });
-        case "select": return Answer(new() { ["result"] = rec != null, ["content"] = rec?["content"]?.ToJsonString(plain), ["lastCache"] = stamp });
-        case "changed": return Answer(new() { ["result"] = true, ["lastCache"] = stamp });
+        case "select": return Answer(new() { ["content"] = rec?["content"]?.ToJsonString(plain), ["lastCache"] = stamp });
+        case "changed": return Answer(new() { ["lastCache"] = stamp });
         case "receint": // [rowKey, utc_modified, user] of records modified in the last 30 days, newest first
             var since = DateTimeOffset.UtcNow.AddDays(-30).ToUnixTimeMilliseconds();
             var rows = all.Select(x => (x.key, at: x.obj?["utc_modified"]?.GetValue<double>() ?? x.stamp, user: x.obj?["user"]))
                 .Where(x => x.at > since).OrderByDescending(x => x.at).Take(50)
                 .Select(x => (JsonNode)new JsonArray(x.key, x.at, x.user?.DeepClone())).ToArray();
-            return Answer(new() { ["result"] = true, ["content"] = new JsonArray(rows).ToJsonString(plain), ["lastCache"] = all.Select(x => x.stamp).DefaultIfEmpty().Max() });
+            return Answer(new() { ["content"] = new JsonArray(rows).ToJsonString(plain), ["lastCache"] = all.Select(x => x.stamp).DefaultIfEmpty().Max() });
     }
     // Things: keys is {id, userId, type, shared} as JSON text; content is the list of matching things.
     var keys = JsonNode.Parse(f("keys") ?? "{}")!;
@@ -137,13 +133,11 @@ IResult Transact(string table, Func<string, string> f) {
     var hits = all.Where(x => tr is "selectById" or "deleteById" ? x.key == S(keys["id"])
         : (tr == "selectByType" || S(x.obj?["userId"]) == S(keys["userId"])) && (tr == "selectByUser" || S(x.obj?["type"]) == S(keys["type"]))
           && (S(keys["shared"]) != "true" || S(x.obj?["shared"]) == "true")).ToList();
-    if (tr == "deleteById") { hits.ForEach(h => h.part.Remove(h.key)); return Saved(new() { ["result"] = hits.Count > 0, ["content"] = hits.Count > 0 }); }
+    if (tr == "deleteById") { hits.ForEach(h => h.part.Remove(h.key)); return Saved(new() { ["content"] = hits.Count > 0 }); }
     return tr is "selectByUserType" or "selectByUser" or "selectByType" or "selectById"
-        ? Answer(new() { ["result"] = true, ["content"] = new JsonArray(hits.Select(h => h.content?.DeepClone()).ToArray()) })
-        : Answer(new() { ["result"] = false, ["error"] = "unknown transact " + tr });
+        ? Answer(new() { ["content"] = new JsonArray(hits.Select(h => h.content?.DeepClone()).ToArray()) }) : null;
 }
 
-string Key(string k) => k is null or "null" or "undefined" ? "" : k;
 JsonObject Sub(JsonObject o, string k) => o[k] as JsonObject ?? (JsonObject)(o[k] = new JsonObject());
 long Stamp() => lastStamp = Math.Max(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), lastStamp + 1);
 void Save() => File.WriteAllText(storeFile, store.ToJsonString(indented));
@@ -163,9 +157,8 @@ IResult Session(HttpContext c, string adminPassword) {
     var key = c.Request.Cookies["belrinia_sid"];
     if (key is not { Length: 40 }) key = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();
     c.Response.Cookies.Append("belrinia_sid", key, new CookieOptions { Path = "/", HttpOnly = true, MaxAge = TimeSpan.FromDays(365) });
-    return Answer(new() { ["REMOTE_ADDR"] = c.Connection.RemoteIpAddress?.ToString(), ["admin"] = IsAdmin(adminPassword), ["key"] = key,
-        ["passkey"] = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes("passkey " + key)))[..16].ToLowerInvariant(),
-        ["reload"] = false, ["result"] = true, ["version"] = 1 });
+    return Answer(new() { ["admin"] = IsAdmin(adminPassword), ["key"] = key,
+        ["passkey"] = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes("passkey " + key)))[..16].ToLowerInvariant(), ["version"] = 1 });
 }
 
 bool IsAdmin(string password) => !string.IsNullOrEmpty(password) && password == cfg["AdminPassword"];
@@ -173,14 +166,13 @@ bool IsAdmin(string password) => !string.IsNullOrEmpty(password) && password == 
 IResult Log(Func<string, string> f) {
     Arr("log").Add(new JsonObject { ["UserId"] = f("UserId"), ["Item"] = f("Item"), ["Utc"] = f("Utc"), ["Data"] = f("Data") });
     Save();
-    return Answer(new() { ["result"] = true }, f("callback"));
+    return Answer(new(), f("callback"));
 }
 
 // sendmail.php: Data is the mail as JSON text; each mail becomes <OutboxFolder>/<stamp>.json.
 IResult Mail(string data) {
-    if (data == null) return Answer(new() { ["result"] = false });
     File.WriteAllText(Path.Combine(outbox, Stamp() + ".json"), data);
-    return Answer(new() { ["result"] = true });
+    return Answer(new());
 }
 
 // site.build.php: cmd and password; the answer's ot is the text the admin popup shows.
@@ -188,7 +180,7 @@ IResult Build(Func<string, string> f) {
     string cmd = f("cmd");
     if (!IsAdmin(f("password"))) return Answer(new() { ["result"] = false, ["ot"] = "site.build.php: wrong admin password" });
     if (cmd == "storeHomePage") Sub(store, "pages")["home"] = new JsonObject { ["html"] = f("html"), ["stored"] = Stamp() };
-    else if (cmd is not ("copyToChildren" or "copyToLove")) return Answer(new() { ["result"] = false, ["ot"] = "site.build.php: unknown command " + cmd });
+    else if (cmd is not ("copyToChildren" or "copyToLove")) return null;
     Arr("builds").Add(new JsonObject { ["cmd"] = cmd, ["utc"] = Stamp() });
     return Saved(new() { ["result"] = true, ["ot"] = "site.build.php: " + cmd + " done" });
 }

@@ -5,11 +5,11 @@
     var subs = {}, cookie = 'fbsr_standin', domain = location.hostname.split('.').slice(-2).join('.');
     function auth() {
         return document.cookie.indexOf(cookie + '=1') < 0 ? null : {
-            accessToken: 'standin-token-' + user.id, expiresIn: 3600, signedRequest: 'standin', userID: user.id, name: user.name };
+            accessToken: 'standin-token-' + user.id, expiresIn: 3600, userID: user.id, name: user.name };
     }
     function status() { var a = auth(); return { status: a ? 'connected' : 'unknown', authResponse: a }; }
-    function later(fn, v) { if (typeof fn === 'function') setTimeout(function () { fn(v); }, 0); }
-    function fire(name, r) { (subs[name] || []).slice().forEach(function (fn) { later(fn, r); }); }
+    function later(fn, v) { setTimeout(function () { fn(v); }, 0); }
+    function fire(name, r) { (subs[name] || []).forEach(function (fn) { later(fn, r); }); }
     window.FB = {
         init: function () { },
         getLoginStatus: function (fn) { later(fn, status()); },
@@ -18,16 +18,13 @@
             var was = auth();
             document.cookie = cookie + '=1;path=/;max-age=31536000;domain=' + domain;
             var r = status();
-            if (!was) { fire('auth.login', r); fire('auth.authResponseChange', r); fire('auth.statusChange', r); }
+            if (!was) { fire('auth.login', r); fire('auth.authResponseChange', r); }
             later(fn, r);
         },
-        // api(path[, method][, params], fn): the user's record for /me or its id, /me/permissions.
-        api: function (path) {
-            var fn = arguments[arguments.length - 1], p = String(path).replace(/^\/+|\?.*$/g, '').split('/');
-            var me = p[0] === 'me' ? auth() != null : p[0] === user.id;
-            later(fn, me && p.length === 1 ? JSON.parse(JSON.stringify(user))
-                : me && p[1] === 'permissions' ? { data: [{ installed: 1, email: 1, publish_stream: 1, user_groups: 1 }] }
-                : { error: { message: 'Unsupported get request.', type: p[0] === 'me' ? 'OAuthException' : 'GraphMethodException', code: p[0] === 'me' ? 2500 : 100 } });
+        // api('/me/permissions', fn): the signed-in user's permissions, else an error.
+        api: function (path, fn) {
+            later(fn, path === '/me/permissions' && auth() ? { data: [{ email: 1, publish_stream: 1, user_groups: 1 }] }
+                : { error: { message: 'An active access token must be used.', type: 'OAuthException' } });
         },
         Event: { subscribe: function (name, fn) { (subs[name] = subs[name] || []).push(fn); } },
         XFBML: { parse: function () { } }
