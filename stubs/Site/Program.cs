@@ -144,13 +144,7 @@ void Save() => File.WriteAllText(storeFile, store.ToJsonString(indented));
 IResult Saved(JsonObject answer) { Save(); return Answer(answer); }
 JsonArray Arr(string k) => store[k] as JsonArray ?? (JsonArray)(store[k] = new JsonArray());
 
-JsonNode Content(string b64) {
-    if (string.IsNullOrEmpty(b64)) return null;
-    var bytes = Convert.FromBase64String(b64);
-    string text;
-    try { text = new UTF8Encoding(false, true).GetString(bytes); } catch (DecoderFallbackException) { text = Encoding.Latin1.GetString(bytes); }
-    try { return JsonNode.Parse(text); } catch (JsonException) { return JsonValue.Create(text); }
-}
+JsonNode Content(string b64) => JsonNode.Parse(Convert.FromBase64String(b64)); // the JSON text's UTF-8 bytes
 
 // file.session.php: the browser's 40-character key (kept in a cookie), admin only for the right password.
 IResult Session(HttpContext c, string adminPassword) {
