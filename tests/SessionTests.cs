@@ -24,6 +24,7 @@ public class SessionTests {
     public async Task SessionAndIdentity() {
         var page = await _site.OpenAsync();
         var ids = JsonNode.Parse(await Eval(page, """
+        await aw(BrowserUser.waitSessionLockAw);
         BrowserUser.store("pref", {theme: "dark"});
         const kept = [localStorage["pref." + Snsb.masterId], JSON.stringify(BrowserUser.retrieve("pref"))];
         BrowserUser.remove("pref");
@@ -42,7 +43,7 @@ public class SessionTests {
         // The ping reaches sql.log.php.
         JsonNode log = null;
         for (var i = 0; i < 50 && log == null; i++, await Task.Delay(100))
-            log = (JsonNode.Parse(File.ReadAllText(Path.Combine(_site.DataDir, "store.json")))["log"] as JsonArray)
+            log = (_site.Store()?["log"] as JsonArray)
                 ?.LastOrDefault(e => (string)e["Item"] == "session-test" && (string)e["UserId"] == master);
         Assert.Equal("hello", (string)log?["Data"]);
         // The next visit takes the session from its cookie and keeps the same id; ClearUserCache forgets it.
