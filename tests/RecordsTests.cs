@@ -135,6 +135,7 @@ public class RecordsTests {
     [Fact]
     public async Task DataChangedComparesWithTheLastRead() {
         var page = await f.OpenAsync();
+        await page.WaitForLoadStateAsync(LoadState.NetworkIdle); // the page's own reads also set the last stamp
         var o = await Run(page, @"var changed = n => aw.addDl(a => S.dataChangedAw(a, 'chg', 'k')).addDx(a => out[n] = a.result);
             aw.addDl(a => S.storeDataAw(a, 'chg', 'k', {k: 1})); changed('beforeRead');
             aw.addDl(a => S.getDataAw(a, 'chg', 'k')); changed('afterRead');
