@@ -33,16 +33,18 @@ public class AdminLogTests {
     [Fact]
     public async Task AdminLogsInAndUsesThePopup() {
         var (page, console) = await Open(DebugOn);
+        var sent = new List<IRequest>();
+        page.Request += (_, q) => { if (q.Url.Contains(".php")) lock (sent) sent.Add(q); };
         await Login(page, SiteFixture.AdminPassword);
         await page.WaitForSelectorAsync("div.BelriniaPop #AdminPopRepublish");
-        Assert.True(await page.EvaluateAsync<bool>("p => BrowserUser.session.admin && BrowserUser.adminPassword == p", SiteFixture.AdminPassword));
-        // While admin, LoginAw opens the popup at once.
-        await page.EvaluateAsync("() => { ZendeNex.Pop.closeAll(); BrowserUser.loginAw(ZendeNex.Await.asyncAw); }");
+        Assert.True(await page.EvaluateAsync<bool>("p => BrowserUser.session.admin && BrowserUser.adminPassword == p && localStorage.AdminPassword === undefined", SiteFixture.AdminPassword));
+        // While admin, LoginAw opens the popup at once and is done.
+        Assert.True(await page.EvaluateAsync<bool>("() => new Promise(r => { ZendeNex.Pop.closeAll(); new ZendeNex.Await().addAw(BrowserUser.loginAw).addDx(a => r(true)).commit(); })"));
         Assert.Equal(0, await page.Locator("#BrowserUserPw").CountAsync());
         Assert.Equal(1, await page.Locator("#AdminCopy").CountAsync());
 
         var gate = new TaskCompletionSource();
-        await page.RouteAsync("**/site.build.php?*", async r => { await gate.Task; await r.ContinueAsync(); });
+        await page.RouteAsync("**/site.build.php", async r => { await gate.Task; await r.ContinueAsync(); });
         await page.ClickAsync("#AdminCopy");
         await page.WaitForSelectorAsync("#HiderSpinner");
         gate.SetResult();
@@ -50,6 +52,10 @@ public class AdminLogTests {
         await page.WaitForSelectorAsync("#HiderSpinner", new() { State = WaitForSelectorState.Detached });
         await page.ClickAsync("#LoveCopy");
         await Logged(console, "site.build.php: copyToLove done");
+        // The password goes in the request bodies, never in a URL.
+        Assert.Contains(sent, q => q.Url.EndsWith("file.session.php") && q.PostData.Contains("adminPassword=" + SiteFixture.AdminPassword));
+        Assert.Contains(sent, q => q.Url.EndsWith("site.build.php") && q.PostData.Contains("cmd=copyToLove"));
+        Assert.DoesNotContain(sent, q => q.Url.Contains(SiteFixture.AdminPassword));
 
         await page.EvaluateAsync("() => { Inform.error('older entry'); Inform.error('newest entry'); }");
         await page.ClickAsync("#ShowLogs");

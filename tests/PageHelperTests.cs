@@ -56,12 +56,18 @@ public class PageHelperTests {
     [Fact]
     public async Task HiderSpinnerAndGlassCount() {
         var page = await _site.OpenAsync();
-        Assert.Equal("""[[1,true,"0.75"],0,[1,1,true,"Saving"],[1,0,0],[0,0],0]""", await Eval(page, """
+        Assert.Equal("""[[1,true,"0.75"],0,[1,0,0],[1,1,true,"Saving"],[1,0,0],[0,0],0]""", await Eval(page, """
         const n = s => $(s).length, sp = () => $("#HiderSpinner"), mid = e => [e.offset().top + e.outerHeight() / 2, e.offset().left + e.outerWidth() / 2];
         const a = Surface.hider(true), b = Surface.hider(true, 0.5); Surface.hider(false);
         const hider = [n("#HiderSurface"), a[0] === b[0], $("#HiderSurface").css("opacity")];
         Surface.hider(false);
         const hiderOff = n("#HiderSurface");
+        // A surplus "off" is not counted; the overlay swallows a double click.
+        let dbl = 0; $(document).on("dblclick", () => dbl++);
+        Surface.hider(false); Surface.hider(true); Surface.hider(true); $("#HiderSurface").trigger("dblclick");
+        const nested = [n("#HiderSurface"), dbl];
+        Surface.hider(false); Surface.hider(false);
+        nested.push(n("#HiderSurface"));
         Surface.spinnerOn(); Surface.spinnerOn();
         const centred = JSON.stringify(mid(sp())) === JSON.stringify([$(window).height() / 2, $(window).width() / 2]);
         Surface.spinnerMsg("Saving");
@@ -71,7 +77,7 @@ public class PageHelperTests {
         Surface.spinnerOff(); Surface.spinnerOn(); Surface.spinnerOff();
         const extraOff = [n("#HiderSpinner"), n("#HiderSurface")];
         const waited = await new Promise(r => Surface.spinWaitOn(() => r(n("#HiderSpinner")), () => true));
-        return JSON.stringify([hider, hiderOff, spin, spinOne, extraOff, waited]);
+        return JSON.stringify([hider, hiderOff, nested, spin, spinOne, extraOff, waited]);
         """));
         // The glass is kept across a resize; a click outside runs its callback and removes it.
         Assert.Equal("[1,0]", await Eval(page, """

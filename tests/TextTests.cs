@@ -14,7 +14,7 @@ public class TextTests {
         // Dates as Script# formats "hh:mm tt zzz", in a zone west of Greenwich by hours and a half.
         var ctx = await _site.Browser.NewContextAsync(new() { IgnoreHTTPSErrors = true, TimezoneId = "America/St_Johns" });
         var page = await _site.OpenAsync("http://www.site.example/?list=a%20b&x", ctx);
-        Assert.Equal("""["Sat Jun 01 2013 03:04 PM -02:30","Sat Jun 01 2013 12:30 AM","Hello world","my_file_1_.txt","Abc","cat dog","{\"f\":\"function (x) { return x; }\"}","a b c"," a b ","ababab","abc...abc",{"list":"a b","x":""},"a b",["/d/e","f.tar.gz",".gz","/d/e/f.tar"],true,["/a.css?ize=U","url(/i.png?_="],[true,true],{"n":1,"s":"t"},"@@object@@%7B%22n%22%3A1%7D"]""",
+        Assert.Equal("""["Sat Jun 01 2013 03:04 PM -02:30","Sat Jun 01 2013 12:30 AM","Hello world","my_file_1_.txt","Abc","cat dog","{\"f\":\"function (x) { return x; }\"}","a b c"," a b ","ababab","abc...abc",{"list":"a b","x":""},"a b",["/d/e","f.tar.gz",".gz","/d/e/f.tar"],true,["/a.css?ize=U","url(/i.png?_=","url(/q.png?_="],[true,true],{"n":1,"s":"t"},"@@object@@%7B%22n%22%3A1%7D"]""",
             await page.EvaluateAsync<string>("""
         () => { const S = ZendeNex.Storage, v = Uri.versionize("/a.css"), u = "/d/e/f.tar.gz?q=1";
             S.setLocal("obj", {n: 1, s: "t"});
@@ -22,7 +22,7 @@ public class TextTests {
                 Strings.paraCase("hello world"), Strings.safeFileName("My&nbsp;File (1).txt"), Strings.paraSquishCase("a b c"), Strings.filterWordsRx("the cat  the dog", /the/g),
                 Strings.fnStringify({f: function (x) { return x; }}), Strings.wordJoin(" a ", "b  c"), Strings.reduce("  a b  "), Strings.times(3, "ab"), Strings.shorten("abc"),
                 Uri.queryData, Uri.getValue(location.href, "list"), [Uri.front(u), Uri.end(u), Uri.ext(u), Uri.removeExt(Uri.path(u))], Uri.isHttp("HTTPS://x"),
-                [Uri.instisize("/a.css").replace(/\d+$/, ""), Uri.instisize("url(/i.png)").replace(/\d+\)$/, "")],
+                [Uri.instisize("/a.css").replace(/\d+$/, ""), Uri.instisize("url(/i.png)").replace(/\d+\)$/, ""), Uri.instisize("url('/q.png')").replace(/\d+\)$/, "")],
                 [Uri.versionize("/a.css") === v && v === "/a.css?ize=U" + Uri.masterVersion, (Uri.bumpVersion(), Uri.versionize("/a.css")) !== v],
                 S.getLocal("obj"), S.escapedValue({n: 1})]);
         }
@@ -65,7 +65,7 @@ public class TextTests {
 
     [Fact]
     public async Task CookieAndLocalStorageRoundTrips() {
-        Assert.Equal("""[{"a":1,"b":[1,2],"f":"function () { return 3; }"},[true,false,null,"5","text"],[true,true],"first",[true,false,false,true],{"n":"a b;c","v":[1]},"plain",null,[{"x":"y"},true],[{"a":2},{"a":2},true],true]""",
+        Assert.Equal("""[{"a":1,"b":[1,2],"f":"function () { return 3; }"},[true,false,null,"5","text"],[true,true],"first",[true,false,false,true],{"n":"a b;c","v":[1]},"plain",null,[{"x":"y"},true],[{"a":2},{"a":2},true],true,"right"]""",
             await Eval("""
         const S = ZendeNex.Storage, und = [];
         S.setLocal("obj", {a: 1, b: [1, 2], f: function () { return 3; }});
@@ -76,12 +76,13 @@ public class TextTests {
         S.defaultLocal("d", "first"); S.defaultLocal("d", "second");
         S.setCookie("ck", {n: "a b;c", v: [1]}); S.setCookie("ck2", "plain");
         const plain = S.getCookie("ck2"); S.removeCookie("ck2");
+        S.setCookie("ck3x", "wrong"); S.setCookie("ck3", "right"); // a longer name that starts alike is not taken for it
         S.setSession("s", {x: "y"}); const sess = S.getSession("s"); S.removeSession("s");
         return [S.getLocal("obj"), prims, und, S.getLocal("d"),
             [S.compareObjects({a: 1}, {a: 1}), S.compareObjects({a: 1}, {a: 2}), S.compareObjects(null, null), S.compareLocal("d", "first")],
             S.getCookie("ck"), plain, S.getCookie("ck2"), [sess, S.getSession("s") === undefined],
             [S.stringValue('{"a":2}'), S.unescapedValue(S.escapedValue({a: 2})), S.stringValue("undefined") === undefined],
-            S.stringValue("@@object@@{bad") === undefined];
+            S.stringValue("@@object@@{bad") === undefined, S.getCookie("ck3")];
         """));
     }
 }

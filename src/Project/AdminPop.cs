@@ -94,20 +94,32 @@ table.LogTable th, table.LogTable td {
 			Surface.Spinner(true);
 			// A null admin password is sent as an empty value. Only the response's "ot" field is
 			// shown.
-			jQuery.GetJson("/files/belrinia/App/site.build.php?cmd=copyToChildren&password=" + (BrowserUser.AdminPassword ?? "").EncodeUriComponent(), data => {
-				Surface.Spinner(false);
-				var d = (Dictionary) data;
-				Inform.Debug((string)d["ot"]);                    
+			jQuery.Ajax(new jQueryAjaxOptions {
+				Url = "/files/belrinia/App/site.build.php",
+				Type = "POST",
+				DataType = "json",
+				Data = new Dictionary("cmd", "copyToChildren", "password", BrowserUser.AdminPassword ?? ""),
+				Success = (data, textStatus, request) => {
+					Surface.Spinner(false);
+					var d = (Dictionary) data;
+					Inform.Debug((string)d["ot"]);                    
+				}
 			});                    
 		}
 
 		public static void LoveCopy(jQueryEvent e)
 		{       
 			Surface.Spinner(true);
-			jQuery.GetJson("/files/belrinia/App/site.build.php?cmd=copyToLove&password=" + (BrowserUser.AdminPassword ?? "").EncodeUriComponent(), data => {
-				Surface.Spinner(false);
-				var d = (Dictionary) data;
-				Inform.Debug((string)d["ot"]);                    
+			jQuery.Ajax(new jQueryAjaxOptions {
+				Url = "/files/belrinia/App/site.build.php",
+				Type = "POST",
+				DataType = "json",
+				Data = new Dictionary("cmd", "copyToLove", "password", BrowserUser.AdminPassword ?? ""),
+				Success = (data, textStatus, request) => {
+					Surface.Spinner(false);
+					var d = (Dictionary) data;
+					Inform.Debug((string)d["ot"]);                    
+				}
 			});                    
 		}
 

@@ -42,11 +42,11 @@ namespace ZendeNex {
          */
         public static string AdminPassword {
             get { 
-                return (string)Storage.GetLocal(AdminPasswordKey); 
+                return (string)Storage.GetSession(AdminPasswordKey); 
             }
             set { 
-                if (value == null) Storage.RemoveLocal(AdminPasswordKey);
-                else Storage.SetLocal(AdminPasswordKey, value);
+                if (value == null) Storage.RemoveSession(AdminPasswordKey);
+                else Storage.SetSession(AdminPasswordKey, value);
             }
         }
         /*
@@ -123,6 +123,7 @@ namespace ZendeNex {
 		public static void LoginAw(Await awp) {
 			if (Session.admin) {
                 AdminPop();
+                awp.Done();
             } else new Pop().AddAw(
 					Pop.OkCancelAw, 
 					po => {
@@ -205,13 +206,18 @@ namespace ZendeNex {
 		//
 		public static void RetrieveSession(Action<object> fn) {
             _startTime = Date.Now.GetTime();
-            jQuery.GetJson(Uri.AddPair(BrowserUser.GetSessionUrl, "adminPassword", BrowserUser.AdminPassword),
-				delegate(object data) {
+            jQuery.Ajax(new jQueryAjaxOptions {
+                Url = BrowserUser.GetSessionUrl,
+                Type = "POST",
+                DataType = "json",
+                Data = new Dictionary("adminPassword", BrowserUser.AdminPassword),
+				Success = delegate(object data, string textStatus, jQueryXmlHttpRequest request) {
 				    LoadTime = Date.Now.GetTime() - _startTime;
                     Project.Config.LoadFactor = LoadTime / 333;
 					Inform.Trace("Session load time {0}, factor {1}", LoadTime, Project.Config.LoadFactor);
 					fn(data);
-				});
+				}
+            });
 		} // method RetrieveSession
 		//
 		public static void AdminLoginAw(Await awp, string password) {

@@ -277,7 +277,7 @@ namespace ZendeNex {
         /// <param name="name">Name to give object</param>
         public static void Dump(object item, string name) {
 			try {
-                Debug("D" + (new Date().GetTime() - InitialTm) + ": Dump of object \"{0}\"", (Script.IsValue(name)) ? name : "Type=" + item.GetType());
+                Debug("Dump of object \"{0}\"", (Script.IsValue(name)) ? name : "Type=" + item.GetType());
                 String s = Rx.PrettyJson(item);
                 Script.Literal("if (window.console) console.log({0})", s);
 			} catch (Exception) {

@@ -131,12 +131,13 @@ public static class SqlThings
 		if ( !IgnoreSessionLock )
 			outerAw.AddAw( BrowserUser.WaitSessionLockAw );
 
+		List<SqlThingData> more = null;
 		outerAw
 		.AddDl( delegate ( Await aw )
 		{
-			// The more list is taken off before the insert and put back after it, so it is neither
-			// serialized nor lost to the caller.
-			List<SqlThingData> more = td.more;
+			// The more list is taken off before the insert and put back once it is done, so it is
+			// neither serialized nor lost to the caller.
+			more = td.more;
 			Type.DeleteField( td, "more" );
 			RawTransactAw( aw, new Dictionary(
 				"userId", Snsb.MasterId,
@@ -144,11 +145,11 @@ public static class SqlThings
 				"id", td.id,
 				"topic", td.topic
 			), "insert", td );
-			if ( more != null )
-				td.more = more;
 		} )
 		.AddDx( delegate ( Await aw )
 		{
+			if ( more != null )
+				td.more = more;
 			aw.Result = aw.AjaxResult;
 		} )
 		.Commit( awp );

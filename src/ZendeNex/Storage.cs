@@ -98,7 +98,7 @@ namespace ZendeNex
 			if (((RegularExpression)Script.Literal("/^@@object@@|^\\{.*\\}$/")).Test(v))
 			{
 				n = v.Substr(0, 1) == "{" ? 0 : 10;
-				try { r = Script.Eval('(' + v.Substr(n) + ')'); }
+				try { r = Json.Parse(v.Substr(n)); }
 				catch (Exception e)
 				{
 					Inform.Error("Syntax error parsing stored object: " + e);
@@ -140,10 +140,10 @@ namespace ZendeNex
 		public static object GetCookie(string cName)
 		{
 			string c = Document.Cookie;
-			int i = c.IndexOf(" " + cName);
+			int i = c.IndexOf("; " + cName + "=");
 			if (i == -1)
 			{
-				i = c.IndexOf(cName + "=");
+				i = c.IndexOf(cName + "=") == 0 ? 0 : -1;
 			}
 			if (i != -1)
 			{

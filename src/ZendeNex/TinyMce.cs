@@ -82,11 +82,11 @@ namespace ZendeNex
             ? jQuery.Select(selector, (jQueryObject)Script.Literal("tinymce.get({0}).getBody()", editorId))
             : jQuery.Select(selector, (jQueryObject)Script.Literal("tinymce.activeEditor.getBody()"));
          }
-         catch
+         catch (Exception ex)
          {
             Script.Literal("debugger");
+            throw ex;
          }
-         return null;
       }
 
       public static jQueryObject MceContainer(string editorId)

@@ -82,7 +82,7 @@ public static class ToolTips
 			// If tip within an iframe we need to start positioning it with the offset of the iframe.
 			if ( Snsb.JQWin( sel ).FrameElement != null )
 			{
-				var posv = jQuery.FromElement( (Element)Window.FrameElement ).GetOffset();
+				var posv = jQuery.FromElement( (Element)Snsb.JQWin( sel ).FrameElement ).GetOffset();
 				baseLeft = posv.Left;
 				baseTop = posv.Top;
 			}

@@ -119,7 +119,7 @@ namespace ZendeNex
         [PreserveCase]
 	    public SqlThingData Isa(Type _type)
 	    {
-		    if (_type != null) this.isa = _type.FullName;
+		    if (Type.GetScriptType(_type) != "string") this.isa = _type.FullName;
 		    else
 		    {
 			    // When called with a string, Isa stores the string itself; it must start with '/'

@@ -45,7 +45,9 @@ namespace ZendeNex {
                 // Each "off" must pair with an "on"; the overlay and any spinner are removed only
                 // when the count drops to zero.
                 if ((_hiderCount = _hiderCount - 1) > 0) return jQuery.Select("#HiderSurface");
-                jQuery.Select(".HiderSpinner").Remove();
+                // Resets to zero so surplus "off" calls cannot leave the count negative.
+                _hiderCount = 0;
+                jQuery.Select("#HiderSpinner").Remove();
                 // The field is cleared before removal so a repeated "off" at zero finds nothing to
                 // remove.
                 var hold = HiderElement;
