@@ -123,6 +123,16 @@ public class ListTests(SiteFixture f) {
     }
 
     [Fact]
+    public async Task EveryOpenListSavesOnUnload() {
+        var page = await f.OpenAsync(initScript: ListHelp.Js);
+        await page.EvaluateAsync(@"async () => { await view('UnloadA'); await view('UnloadB');
+            ZendeNex.Storage.setLocal('@HaltListTicks', true);
+            tinymce.get('UnloadA').setContent('<ol><li>ua</li></ol>'); tinymce.get('UnloadB').setContent('<ol><li>ub</li></ol>');
+            $(window).trigger('beforeunload'); }");
+        await ListHelp.ClipUntil(f, page, c => ListHelp.Items(c, "UnloadA") == "ua" && ListHelp.Items(c, "UnloadB") == "ub");
+    }
+
+    [Fact]
     public async Task ClosedListIsNeitherRefilledNorSaved() {
         var page = await f.OpenAsync(initScript: ListHelp.Js);
         var r = await page.EvaluateAsync<JsonElement>(@"async () => { await view('Shut');
@@ -155,6 +165,12 @@ public class ListTests(SiteFixture f) {
         var clip = await ListHelp.ClipAsync(f, page);
         Assert.Equal("kept", (string)clip["Note"]);
         Assert.Null(clip["TempDraft"]);
+        // On the next visit, a change that is stored and then undone is stored again.
+        await page.ReloadAsync();
+        await page.WaitForFunctionAsync("() => BelriniaClipboard.isLoaded");
+        await page.EvaluateAsync(@"async () => { BelriniaClipboard.set('Note', 'changed'); await run(BelriniaClipboard.storeClipboardAw);
+            BelriniaClipboard.set('Note', 'kept'); await run(BelriniaClipboard.storeClipboardAw); }");
+        Assert.Equal("kept", (string)(await ListHelp.ClipAsync(f, page))["Note"]);
 
         var local = await page.EvaluateAsync<string>(@"async () => { BelriniaClipboard.remove('Note');
             await run(BelriniaClipboard.storeClipboardAw); return localStorage.getItem(BrowserUser.userKey('')); }");

@@ -55,8 +55,8 @@ public class RecordsTests {
         await page.ReloadAsync();
         Assert.Equal("5.3 miles", (await Row(page, "Near Nell"))[2]);
         Assert.Equal("anonymous", (await Row(page, "74.4 miles"))[0]);
-        Assert.Equal(new[] { 69.09, 111.19, 60.0 }, await page.EvaluateAsync<double[]>(
-            "() => [undefined, 'K', 'N'].map(u => Math.round(DrateVan.BelriniaConnectShow.distance(45, -122, 46, -122, u) * 100) / 100)"));
+        Assert.Equal(new[] { 69.09, 111.19, 60.0, 0 }, await page.EvaluateAsync<double[]>(  // the last: one place, where rounding gives a cosine over 1
+            "() => [undefined, 'K', 'N'].map(u => Math.round(DrateVan.BelriniaConnectShow.distance(45, -122, 46, -122, u) * 100) / 100).concat(DrateVan.BelriniaConnectShow.distance(41.1, -122, 41.1, -122))"));
     }
 
     [Fact]
@@ -65,7 +65,8 @@ public class RecordsTests {
         await ctx.AddCookiesAsync(new[] { new Cookie { Name = "fbsr_standin", Value = "1", Domain = ".site.example", Path = "/" } });
         var page = await f.OpenAsync(context: ctx);
         var o = await Run(page, @"aw.addDl(a => BelriniaThings.storeThingAw(a, 'th-job', 'u-job', T.grid, true, {name: 'my grid'})).addDx(a => out.stored = a.result)
-            .addDl(a => BelriniaThings.retrieveListAw(a, 'th-job', null, T.unknown, false)).addDx(a => out.found = a.result);
+            .addDl(a => BelriniaThings.retrieveListAw(a, 'th-job', null, T.unknown, false)).addDx(a => out.found = a.result)
+            .addDl(a => BelriniaThings.storeThingAw(a, out.rec = {type: T.grid, shared: false, thing: {name: 'two args'}})).addDx(a => out.master = Snsb.masterId);
             out.grid = BelriniaThings.newOf(T.grid) instanceof DrateVan.GridData;
             out.list = JSON.stringify(BelriniaThings.newOf(T.rampage)) == '{""list"":{}}'");
         Assert.True((bool)o["stored"] && (bool)o["grid"] && (bool)o["list"]);
@@ -73,6 +74,10 @@ public class RecordsTests {
         Assert.Equal("my grid", (string)thing["thing"]["name"]);
         Assert.Equal("u-job", (string)thing["userId"]);
         Assert.True(JsonNode.DeepEquals(thing, o["found"][0]));
+        // A ready record is stored under its own id, given one and the visitor's id when it has none.
+        var rec = Table("things")["none"][(string)o["rec"]["id"] ?? "no id"]?["content"];
+        Assert.Equal("two args", (string)rec?["thing"]["name"]);
+        Assert.Equal((string)o["master"], (string)rec["userId"]);
         o = await Run(page, @"aw.addDl(a => BelriniaThings.removeThingAw(a, 'th-job')).addDx(a => out.removed = a.result)
             .addDl(a => BelriniaThings.retrieveListAw(a, 'th-job', null, T.unknown, false)).addDx(a => out.found = a.result)");
         Assert.True((bool)o["removed"]);
@@ -84,18 +89,23 @@ public class RecordsTests {
     public async Task ThingsQueryFollowsTheFilterAndSignedOutStoresNothing() {
         var page = await f.OpenAsync();
         var posts = Posts(page, "/sql.things.org.php");
-        var o = await Run(page, @"aw.addDl(a => BelriniaThings.storeThingAw(a, 'th-out', 'u-f', T.grid, true, {})).addDx(a => out.signedOut = true);
+        var o = await Run(page, @"aw.addDl(a => BelriniaThings.storeThingAw(a, 'th-out', 'u-f', T.grid, true, {})).addDx(a => out.signedOut = a.result);
             [['f1', 'u-f', T.grid], ['f2', 'u-f', T.rampage], ['f3', 'u-g', T.rampage]].forEach(x =>
                 aw.addDl(a => S.storeRecordAw(a, 'none', x[0], {id: x[0], userId: x[1], type: x[2], thing: {}}, BelriniaThings.thingUrl)));
             var q = (id, user, type) => new Promise(r => new ZendeNex.Await().addDl(a => BelriniaThings.retrieveListAw(a, id, user, type, false)).addDx(a => r(a.result.map(x => x.id).filter(i => i[0] == 'f').join())).commit());
             aw.addDl(a => Promise.all([q('f1', 'u-g', T.rampage), q(null, 'u-f', T.grid), q(null, 'u-f', T.unknown), q(null, null, T.rampage)])
-                .then(r => { out.found = r; a.done(); }))");
-        Assert.True((bool)o["signedOut"]);
+                .then(r => { out.found = r; a.done(); }));
+            // No filter at all: no query, the call ends with null and the next one runs.
+            var none = () => new Promise(r => new ZendeNex.Await().addDl(a => BelriniaThings.retrieveListAw(a, null, null, T.unknown, false)).addDx(a => r(a.result)).commit());
+            aw.addDl(a => Promise.race([none().then(x => q('f1', null, T.unknown).then(y => [x, y])), new Promise(r => setTimeout(() => r('hung'), 5000))])
+                .then(r => { out.none = r; a.done(); }))");
+        Assert.Equal("[null,\"f1\"]", o["none"].ToJsonString());
+        Assert.False((bool)o["signedOut"]);
         Assert.Null(Table("things")?["none"]?["th-out"]);
         Assert.DoesNotContain(posts, p => p.Contains("transact=insert&partitionKey=none&rowKey=th-out"));
         Assert.Equal(new[] { "f1", "f1", "f1,f2", "f2,f3" }, o["found"].AsArray().Select(x => (string)x));
         var asked = posts.Select(p => HttpUtility.ParseQueryString(p)["transact"]).Where(x => x.StartsWith("select")).Order();
-        Assert.Equal(new[] { "selectById", "selectByType", "selectByUser", "selectByUserType" }, asked);
+        Assert.Equal(new[] { "selectById", "selectById", "selectByType", "selectByUser", "selectByUserType" }, asked);
     }
 
     [Fact]

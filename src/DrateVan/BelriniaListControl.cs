@@ -17,9 +17,10 @@ namespace DrateVan
         {
             Stop();
             _tmr = Window.SetInterval(Tick, 1000);
+            // Each list has its own unload handler, named by its id, so other lists keep theirs.
             jQuery.FromObject(Window.Self)
-                .Unbind("beforeunload.Gameon")
-                .Bind("beforeunload.Gameon", a =>
+                .Unbind("beforeunload.Gameon" + ListId)
+                .Bind("beforeunload.Gameon" + ListId, a =>
             {
                 // Saves on page unload only while the timer runs and the list changed;
                 // TickInterval 0 makes the save write at once.

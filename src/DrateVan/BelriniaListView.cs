@@ -100,12 +100,12 @@ div.ListPopBtn img {
         /// </summary>
         private BelriniaListView(string listId, jQueryObject hostEl, Action<BelriniaListView> optFn)
         {
-            // Registers before setup, so a second view with the same id replaces the first in
-            // ListViews.
-            ListViews[listId] = this;
             _hostEl = hostEl;
             // A null id gets a fresh one; the textarea id and the TinyMCE selector both use it.
             ListId = ViewData.listId = listId ?? Snsb.NewId;
+            // Registers before setup, so a second view with the same id replaces the first in
+            // ListViews.
+            ListViews[ListId] = this;
             ListIdSelector = "#" + ListId;
             CloserFn = Close;
 
@@ -245,7 +245,7 @@ div.ListPopBtn img {
                                return;
                            }
 
-                           var wast = (string)BrowserUser.Retrieve(ListId);
+                           var wast = Json.Stringify(BrowserUser.Retrieve(ListId));
                            Data = ViewData.list = ListFromDom(TinyMce.MceElements("li", ListId));
                            ViewData.listId = ListId;
                            ViewData.utc_modified = Date.Now.GetTime();
@@ -271,7 +271,7 @@ div.ListPopBtn img {
 
         public override bool IsDirty()
         {
-            var wast = (string)BrowserUser.Retrieve(ListId);
+            var wast = Json.Stringify(BrowserUser.Retrieve(ListId));
             var list = ListFromDom(TinyMce.MceElements("li", ListId));
             var isnow = Json.Stringify(list);
             // True when the editor's items differ from the session copy as JSON.
@@ -287,7 +287,7 @@ div.ListPopBtn img {
             // Writes both stores before reloading, so the reload and the next dirty check see the
             // new data.
             BelriniaClipboard.Set(ListId, data);
-            BrowserUser.Store(ListId, data);
+            BrowserUser.Store(ListId, Json.Stringify(data.list));
             BelriniaClipboard.StoreClipboardAw(Await.AsyncAw);
             RestoreDataAsyncAw(Await.AsyncAw);
         }
@@ -334,8 +334,8 @@ div.ListPopBtn img {
                            _hostEl.Empty();
                            // remove from list
                            ListViews.Remove(ListId);
-                           // remove popped up list, if any
-                           jQuery.Select("#PopListAnchor").Hide();
+                           // remove popped up list, if this is it
+                           if (ListId == PopListId) jQuery.Select("#PopListAnchor").Hide();
                        })
                 .AddDx(a => Inform.Trace("BelriniaListView.Close() END id = {0}", ListId))
                 .Commit();

@@ -78,19 +78,19 @@ namespace DrateVan {
                 .AddAw(BrowserUser.WaitSessionLockAw)
                 .AddDl(aw => {
                     // Without a social-login connection nothing is stored, yet aw still completes
-                    // so callers continue.
+                    // (with false) so callers continue.
                     if (!FbApi.IsConnected) {
                         Script.Literal("debugger");
-                        aw.Done();
+                        aw.Done(false);
                         return;
                     }
-                    // Id and userId defaults are filled here, after td was built, so td keeps the
-                    // values it was given.
-                    id = id ?? Snsb.NewId;
-                    userId = userId ?? Snsb.MasterId;
+                    // Id and userId defaults are filled in here, once the session gives MasterId; the
+                    // record's id is its storage key.
+                    td.id = td.id ?? Snsb.NewId;
+                    td.userId = td.userId ?? Snsb.MasterId;
                     Sql.StoreRecordAw(aw,
                         "none",
-                        id,
+                        td.id,
                         td,
                         ThingUrl);
                 })
@@ -130,8 +130,10 @@ namespace DrateVan {
                         Sql.GetRawTransactAw(aw, arg, ThingUrl, "selectByUser");
                     else if (type != ThingType.unknown)
                         Sql.GetRawTransactAw(aw, arg, ThingUrl, "selectByType");
-                    else
+                    else {
                         Script.Literal("debugger");
+                        aw.Done(null);
+                    }
                 })
                 .AddDx(delegate(Await a) { _isLoading = false; })
                 .Commit(awp);

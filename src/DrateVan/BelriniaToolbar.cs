@@ -161,7 +161,7 @@ namespace DrateVan {
                     // An existing title keeps its box and position; only its content is replaced,
                     // and new class names are not applied.
                     if (Buttons[title] != null) {
-                        Buttons[title].Empty().Append(btn);
+                        Buttons[title].Empty().Append(btn.AddClass("BelriniaToolFace"));
                     } else {
                         var btnBox = jQuery.FromHtml("<div class='BelriniaToolBtnBox'/>").AppendTo(Bar);
                         if (classNames != null) btnBox.AddClass(classNames);

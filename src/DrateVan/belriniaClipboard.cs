@@ -48,6 +48,7 @@ namespace DrateVan {
                 .AddAw(BrowserUser.WaitSessionLockAw)
                 .AddDx(delegate(Await a) {
                     key = BrowserUser.UserKey("");
+                    jsonstr = Json.Stringify(_clipboard);
                     // An empty clipboard deletes both the local copy and the remote record.
                     if (_clipboard.Count > 0) { // data to store means... store record remotely
                         data = new BelriniaClipboardData(); data.id = key; data.utc_modified = Date.Now.GetTime(); data.json = Json.Stringify(_clipboard);
@@ -59,7 +60,8 @@ namespace DrateVan {
                 .AddDl(delegate(Await aw) {
                     if (data != null) Sql.StoreRecordAw(aw, "none", key, data, ClipboardUrl);
                     else Sql.RemoveRecordAw(aw, "none", key, ClipboardUrl);
-                }).Commit(awp);
+                })
+                .AddDx(delegate(Await a) { _lastClipboard = jsonstr; }).Commit(awp);
         }
         [AlternateSignature]
         extern public static void RetrieveClipboardAw(Await awp);

@@ -73,7 +73,8 @@ namespace DrateVan {
             var theta = lon1 - lon2;
             var radtheta = Math.PI * theta / 180;
             var dist = Math.Sin(radlat1) * Math.Sin(radlat2) + Math.Cos(radlat1) * Math.Cos(radlat2) * Math.Cos(radtheta);
-            dist = Math.Acos(dist);
+            // Rounding can put the cosine of two close points just above 1.
+            dist = Math.Acos(dist > 1 ? 1 : dist);
             dist = dist * 180 / Math.PI;
             // Degrees times 60 gives nautical miles, times 1.1515 gives statute miles.
             dist = dist * 60 * 1.1515;
