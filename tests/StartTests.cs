@@ -11,7 +11,10 @@ public class StartTests(SiteFixture site) {
 
     [Fact]
     public async Task RetroPageStarts() {
-        var page = await site.OpenAsync(initScript: NextGenOn);
+        var ctx = await site.Browser.NewContextAsync(new() { IgnoreHTTPSErrors = true });
+        var ui = new List<string>();
+        ctx.Request += (_, q) => { if (q.Url.Contains("jquery-ui.min.js")) lock (ui) ui.Add(q.Url); };
+        var page = await site.OpenAsync(context: ctx, initScript: NextGenOn);
         await Expect(page.Locator("#BelriniaToolbar a[title='play nexus home']")).ToHaveAttributeAsync("href", "http://www.site.example");
         Assert.Equal(new[] { "access your grids", "glad hearts game", "rampage list", "play nexus home" }, await Titles(page));
         Assert.Equal("http://grids.gamesite.example/", await page.GetAttributeAsync("a[title='access your grids']", "href"));
@@ -21,6 +24,7 @@ public class StartTests(SiteFixture site) {
         Assert.Equal("http://www.site.example", await page.GetAttributeAsync("#logo a", "href"));
         Assert.Equal("31px|visible|retro|true", await page.EvaluateAsync<string>(
             "[getComputedStyle(document.body).marginTop, $('div.wcustomhtml').css('overflow-y'), ConfigCommon.Data.partitionKey, !!$.ui].join('|')"));
+        Assert.Matches(@"/jqueryui/1/jquery-ui\.min\.js\?_=\d+$", Assert.Single(ui)); // asked for uncached
     }
 
     [Fact]

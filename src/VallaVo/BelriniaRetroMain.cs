@@ -13,8 +13,8 @@ namespace VallaVo {
             jQuery.Ajax(new jQueryAjaxOptions(
                 "url", "//ajax.googleapis.com/ajax/libs/jqueryui/1/jquery-ui.min.js",
                 "dataType", "script",
-                "async", "false",
-                "cache", "false"
+                "async", false,
+                "cache", false
             ));
             
             // Lets overflowing content in these widgets show instead of being clipped vertically.
