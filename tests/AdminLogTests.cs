@@ -39,7 +39,8 @@ public class AdminLogTests {
         await page.WaitForSelectorAsync("div.BelriniaPop #AdminPopRepublish");
         Assert.True(await page.EvaluateAsync<bool>("p => BrowserUser.session.admin && BrowserUser.adminPassword == p && localStorage.AdminPassword === undefined", SiteFixture.AdminPassword));
         // While admin, LoginAw opens the popup at once and is done.
-        Assert.True(await page.EvaluateAsync<bool>("() => new Promise(r => { ZendeNex.Pop.closeAll(); new ZendeNex.Await().addAw(BrowserUser.loginAw).addDx(a => r(true)).commit(); })"));
+        Assert.True(await page.EvaluateAsync<bool>(@"() => Promise.race([new Promise(r => setTimeout(() => r(false), 3000)),
+            new Promise(r => { ZendeNex.Pop.closeAll(); new ZendeNex.Await().addAw(BrowserUser.loginAw).addDx(a => r(true)).commit(); })])"));
         Assert.Equal(0, await page.Locator("#BrowserUserPw").CountAsync());
         Assert.Equal(1, await page.Locator("#AdminCopy").CountAsync());
 
