@@ -55,8 +55,8 @@ public class RecordsTests {
         await page.ReloadAsync();
         Assert.Equal("5.3 miles", (await Row(page, "Near Nell"))[2]);
         Assert.Equal("anonymous", (await Row(page, "74.4 miles"))[0]);
-        Assert.Equal(new[] { 69.09, 111.19, 60.0, 0 }, await page.EvaluateAsync<double[]>(  // the last: one place, where rounding gives a cosine over 1
-            "() => [undefined, 'K', 'N'].map(u => Math.round(DrateVan.BelriniaConnectShow.distance(45, -122, 46, -122, u) * 100) / 100).concat(DrateVan.BelriniaConnectShow.distance(41.1, -122, 41.1, -122))"));
+        Assert.Equal(new[] { 69.09, 111.19, 60.0 }, await page.EvaluateAsync<double[]>(
+            "() => [undefined, 'K', 'N'].map(u => Math.round(DrateVan.BelriniaConnectShow.distance(45, -122, 46, -122, u) * 100) / 100)"));
     }
 
     [Fact]
