@@ -113,7 +113,6 @@ div.BelriniaPop.SytenexPopInfo.BelriniaGearPop img.Closer {
         private Dictionary<string, object> _savedData = new Dictionary<string, object>();
         private bool _notEmail;
 
-//BelriniaGear
         [AlternateSignature]
         extern public BelriniaGear(BelriniaListViewData list);
 
@@ -146,11 +145,10 @@ div.BelriniaPop.SytenexPopInfo.BelriniaGearPop img.Closer {
         {
             // The pop is assigned only once Pop.Info runs its callback, so the hide waits until
             // _pop is set.
-            Snsb.WaitOn(() => ((jQueryObject)_pop.Element).Find("div.HideNotEmail").Hide(), ()=>_pop != null);
+            Snsb.WaitOn(() => _pop.Element.Find("div.HideNotEmail").Hide(), ()=>_pop != null);
             return this;
         }
 
-//BlastUp
         [AlternateSignature]
         extern public void BlastUp();
         /// <summary>
@@ -169,9 +167,9 @@ div.BelriniaPop.SytenexPopInfo.BelriniaGearPop img.Closer {
                 po.CloseBtnFace = Uri.Join(Project.Config.ImgPath2, "closebtn34.png");
                 po.ModifyFn = o =>
                 {
-                    ((jQueryObject)po.Pop.Element).Find("button.email").Click(SendMail);
-                    ((jQueryObject)po.Pop.Element).Find("button.placemat").Click(SendToPlacemat);
-                    ((jQueryObject)po.Pop.Element).Find("#blastEmail").Value((string)_savedData["to"]);
+                    po.Pop.Element.Find("button.email").Click(SendMail);
+                    po.Pop.Element.Find("button.placemat").Click(SendToPlacemat);
+                    po.Pop.Element.Find("#blastEmail").Value((string)_savedData["to"]);
                     // Saving the address is tied to closing the pop, so every way of closing it
                     // stores the last value typed.
                     po.CloseFn = StoreData;

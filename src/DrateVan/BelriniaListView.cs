@@ -84,7 +84,6 @@ div.ListPopBtn img {
         private bool _closing;
         public BelriniaListViewData ViewData = new BelriniaListViewData();
 
-//BelriniaListView
         [AlternateSignature]
         extern public void Close();
 
@@ -112,7 +111,7 @@ div.ListPopBtn img {
             _div = jQuery.FromHtml("<div class='BelriniaListView'/>").AppendTo(_hostEl);
             _textarea = jQuery.FromHtml("<textarea id='" + ListId + "'/>").AppendTo(_div);
 
-            EdOptions = (Dictionary<string, object>)(object)jQuery.Extend(new Dictionary(), TinyMce.ListEdit, new Dictionary(
+            EdOptions = (Dictionary<string, object>)jQuery.Extend(new Dictionary(), TinyMce.ListEdit, new Dictionary(
                 "content_css", "/files/belrinia/css/placemat.tinymce.css",
                 "setup", (Action<object>) (ed =>
                 {
@@ -316,7 +315,6 @@ div.ListPopBtn img {
         }
 
 
-//Close
         public void Close(jQueryEvent e)
         {
             Inform.Trace("BelriniaListView.Close() BEG id = {0}", ListId);

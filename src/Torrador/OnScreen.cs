@@ -49,7 +49,6 @@ namespace Torrador
         public OnScreen ApplyTo(jQueryObject el)
         {
             this.Defaults(el);
-            jQueryPosition offset = el.OffsetParent().GetOffset();
             el.CSS(new Dictionary<string,object> { {"top", this.top}, {"left", this.left}, {"width", this.width}, {"height", this.height}});
             
             return this.ApplyStyles(el);

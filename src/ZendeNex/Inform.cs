@@ -306,7 +306,7 @@ namespace ZendeNex {
         /// <param name="msg">Optional message</param>
 		public static void Event(object args, string msg) {
 			string fn;
-			if (args is string) fn = (String)(object)args; else fn = (string)Script.Literal("{0}.callee.name", args);
+			if (args is string) fn = (String)args; else fn = (string)Script.Literal("{0}.callee.name", args);
 			string txt = "[" + (fn ?? "anonymous") + "]";
 			if (!String.IsNullOrEmpty(msg)) txt = txt + " " + msg;
             Debug(txt);

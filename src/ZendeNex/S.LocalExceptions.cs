@@ -112,7 +112,7 @@ namespace ZendeNex
             
             var dt = new Date();
             LogData logEntry = (LogData) (object) new Dictionary(
-                                      "t", (int) dt.GetTime(),
+                                      "t", dt.GetTime(),
                                       "d", dt.ToDateString() + dt.Format(" hh:mm tt zzz"),
                                       "i", Snsb.MasterId, 
                                       "e", Project.Config.Email, 

@@ -50,7 +50,7 @@ namespace ZendeNex
                 string uuid = "xxxxxxxx-xxxx-4xxx-yxxx-xxxxxxxxxxxx".ReplaceRegex((RegularExpression) Script.Literal("/[xy]/g"), 
                                                                                   c => {
                                                                                     var r = (d + RandomOf(15))%16;
-                        d = (int) Math.Floor((double) (d/16));
+                        d = (int) Math.Floor(d/16);
                         // The "y" position is forced to 8, 9, a or b by keeping the low two bits
                         // and setting bit 3, as the version-4 layout requires.
                         return (c == "x" ? r : ((r & 3) | 8)).ToString(16);

@@ -114,7 +114,7 @@ namespace ZendeNex {
         }
         public static void ReSurface() {
             // Call after the document changes size so overlays keep covering all of it.
-            var hsncgs = jQuery.Select("#HiderSurface, div.VirtualGlass").CSS(new Dictionary("width", Metrics.DocumentWidth(), "height", Metrics.DocumentHeight()));
+            jQuery.Select("#HiderSurface, div.VirtualGlass").CSS(new Dictionary("width", Metrics.DocumentWidth(), "height", Metrics.DocumentHeight()));
         }
         #endregion
 

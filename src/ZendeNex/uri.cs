@@ -79,7 +79,7 @@ namespace ZendeNex {
             // keeps only its last value.
             return Path(uri) + "?" + Serialize(o);
         }
-        public static string ParseFromCss(string css) { return (((string[])((RegularExpression)Script.Literal(@"/url\(\s*['""]?(.*?)['""]?\s*\)/g")).Exec(css ?? ""))[1] ?? "").Trim(); }
+        public static string ParseFromCss(string css) { return (((RegularExpression)Script.Literal(@"/url\(\s*['""]?(.*?)['""]?\s*\)/g")).Exec(css ?? "")[1] ?? "").Trim(); }
         public static string MasterVersion {
             get { return (string)Storage.GetLocal("MasterVersionId") ?? BumpVersion(); }
             set { Storage.SetLocal("MasterVersionId", value); }
