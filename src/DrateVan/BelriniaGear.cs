@@ -225,7 +225,7 @@ div.BelriniaPop.SytenexPopInfo.BelriniaGearPop img.Closer {
             // The list is put on the clipboard and stored before leaving the page, so the placemat
             // page can read it under "NewPlacematList".
             new Await()
-                .AddDx(a => BelriniaClipboard.Set("NewPlacematList", _list))
+                .AddDx(a => BelriniaClipboard.Set(Project.Config.PlacematClipboardKey, _list))
                 .AddAw(BelriniaClipboard.StoreClipboardAw)
                 .AddAw(a =>
                        {

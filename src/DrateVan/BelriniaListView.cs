@@ -386,7 +386,7 @@ div.ListPopBtn img {
             {
                 if (_popList != null) _popList.Close();
                 _popListIsUp = false;
-                jQuery.Select("div.BelriniaToolFace a[title='close rampage list']")
+                jQuery.Select("div.BelriniaToolFace a[title='" + WriteListBtnTitle2 + "']")
                      .Attribute("title", WriteListBtnTitle1);
             }
             else
@@ -395,7 +395,7 @@ div.ListPopBtn img {
                     {
                         _popListIsUp = true;
                         jQuery.Select("#PopListAnchor").Show();
-                        jQuery.Select("div.BelriniaToolFace a[title='rampage list']")
+                        jQuery.Select("div.BelriniaToolFace a[title='" + WriteListBtnTitle1 + "']")
                             .Attribute("title", WriteListBtnTitle2);
                         InitAw(aw, PopListId, jQuery.Select("#PopListFixer"), vw =>
                         {

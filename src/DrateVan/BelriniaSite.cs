@@ -59,7 +59,7 @@ namespace DrateVan {
                 MyCss.AddStyleOnce(typeof(BelriniaSite).FullName, Css.Replace("%ImgPath2%", Project.Config.ImgPath2));
 
                     // reserve a 31px top margin for the toolbar
-                    jQuery.FromObject(Document.Body).CSS(new System.Collections.Dictionary("margin-top", "31px"));
+                    jQuery.FromObject(Document.Body).CSS(new System.Collections.Dictionary("margin-top", BelriniaToolbar.Height + "px"));
                     var sytenexAdmin = new List<string> { 
                         "admin.gamesite.example" };
                     // On the admin host no toolbar or buttons are added; the user and list modules
@@ -73,14 +73,14 @@ namespace DrateVan {
                         // callback.
                         Snsb.NextGen(delegate {
                             TinyMce.Preload();
-                            BelriniaToolbar.AddOrSetButton("rampage list", "addlist65.png", BelriniaListView.PopUsrList);
+                            BelriniaToolbar.AddOrSetButton(BelriniaListView.WriteListBtnTitle1, "addlist65.png", BelriniaListView.PopUsrList);
                         });
                     
                         BelriniaToolbar.AddOrSetButton("play nexus home", "PNLogoWithText.png", Project.Config.MelneBexUrl, "BelriniaHomeTool");
                         
                         // Empty placeholder box, keyed by id, that later code can fill by calling
                         // AddOrSetButton with the same key.
-                        BelriniaToolbar.AddOrSetButton("FbUserBtn", jQuery.FromHtml("<div></div>"));
+                        BelriniaToolbar.AddOrSetButton(FacebookCommon.FbButtonId, jQuery.FromHtml("<div></div>"));
                     }
             }); // sytenex ready
         }

@@ -30,7 +30,7 @@ namespace ZendeNex
             Error = delegate (jQueryXmlHttpRequest request, string textStatus, Exception error)
             {
                Inform.Error("Error sending mail {0} {1}", textStatus, error);
-               awp.ThrowEx(new System.Exception("Send Mail Error"));
+               awp.ThrowEx(new System.Exception(LocalExceptions.SendMailError));
             }
          });
       }

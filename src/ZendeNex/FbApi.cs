@@ -495,11 +495,11 @@ namespace ZendeNex
 				}
 				else if (fbd != null && fbd.error != null) {
 					awp.Result = fbd;
-					awp.ThrowEx(new Exception("Record doesn't exist"));
+					awp.ThrowEx(new Exception(LocalExceptions.RecordNotExists));
 				} 
 				else ao.Error(request, textStatus, null);
 			};
-			ao.Error = (request, textStatus, error) => awp.ThrowAjax("Ajax Load Error", String.Format("fbid {0}", id), request, textStatus, "FbApi.GetDataAw");
+			ao.Error = (request, textStatus, error) => awp.ThrowAjax(LocalExceptions.AjaxLoadError, String.Format("fbid {0}", id), request, textStatus, "FbApi.GetDataAw");
 			jQuery.Ajax(ao);
 		}
 	}

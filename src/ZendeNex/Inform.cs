@@ -217,7 +217,7 @@ namespace ZendeNex {
 			msg = String.Format(msg, v1, v2, v3, v4);
 			if (msg.IndexOf(ZendeNex.Inform.IsLoggedTxt) == -1) { //if not already logged
 				Script.Literal("if (window.console) console.error({0})", msg);
-				LocalExceptions.SaveLog("Error", msg);
+				LocalExceptions.SaveLog(LocalExceptions.ErrorLogName, msg);
 			};
 		} // method void Error(string,...)
 		//

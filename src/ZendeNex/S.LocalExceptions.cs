@@ -57,7 +57,7 @@ namespace ZendeNex
             String stack = "";
             // The " (LOGGED=true)" suffix and the mylogged flag both mark the exception as logged,
             // so LogException will not report it again.
-            var ex = new Exception(exType + ": " + msg + " (LOGGED=true)");
+            var ex = new Exception(exType + ": " + msg + Inform.IsLoggedTxt);
             msg = fnName + ex + (!String.IsNullOrEmpty(stack) ? "\n" + stack : "");
             Script.Literal("{0}.mylogged = true", ex);                                      
             Inform.RawError(msg);
@@ -82,7 +82,7 @@ namespace ZendeNex
             // Only exceptions not already marked are reported. The marker is checked both as an
             // object flag and as a message suffix.
             if (!(bool) Script.Literal("{0}.mylogged", ex) &&
-                ex.Message.IndexOf(" (LOGGED=true)") == -1) {
+                ex.Message.IndexOf(Inform.IsLoggedTxt) == -1) {
                 try
                     {
                         // The exception text is appended only if msg does not already contain it,
@@ -90,7 +90,7 @@ namespace ZendeNex
                         if (msg.IndexOf(ex.ToString()) == -1) msg += " : " + ex;
                         Inform.Error(msg);
                         Script.Literal("{0}.mylogged = true", ex);
-                        msg += " (LOGGED=true)";
+                        msg += Inform.IsLoggedTxt;
                         // Rewrites the message so the logged marker stays with the exception when
                         // it is rethrown.
                         Type.SetField(ex, "message", msg);

@@ -124,7 +124,7 @@ public static class SqlThings
 		// load, as FromResultOrNull does.
 		td.isa = td.thing.GetType().FullName;
 		if ( td.also == null )
-			Type.DeleteField( td, "also" );
+			Type.DeleteField( td, SqlThingData.AlsoField );
 		awp[ThingKey] = td;
 
 		Await outerAw = new Await();
@@ -138,7 +138,7 @@ public static class SqlThings
 			// The more list is taken off before the insert and put back once it is done, so it is
 			// neither serialized nor lost to the caller.
 			more = td.more;
-			Type.DeleteField( td, "more" );
+			Type.DeleteField( td, SqlThingData.MoreField );
 			RawTransactAw( aw, new Dictionary(
 				"userId", Snsb.MasterId,
 				"secret", td.secret,
