@@ -38,24 +38,24 @@ namespace DrateVan
                  jQuery.Select( "div.wsite-footer" ).Empty();
                  var data = jQuery.FromObject( rs );
 
-                 var x = "";
+                 var links = "";
                  foreach( var node in data.Find( "loc" ).ToList() )
                  {
-                   var xx = jQuery.FromElement( node ).GetText().Replace( "app.gamehub.example" , "www.gamehub.example" );
-                   var yy = Uri.End( xx );
+                   var pageUrl = jQuery.FromElement( node ).GetText().Replace( "app.gamehub.example" , "www.gamehub.example" );
+                   var pageName = Uri.End( pageUrl );
                    // Keeps the text before the first dot, e.g. "about.html" becomes "about".
-                   yy = yy.Split( "." )[ 0 ];
-                   if( yy == "index" ) yy = "home";
-                   if( yy != "index" )
+                   pageName = pageName.Split( "." )[ 0 ];
+                   if( pageName == "index" ) pageName = "home";
+                   if( pageName != "index" )
                    {
                      // The separator goes only between links, so the first link has no leading
                      // bullet.
-                     if( !String.IsNullOrEmpty( x ) ) x += " &#8226; ";
-                     x += String.Format( "<a href='{0}'>{1}</a>" , xx , yy );
+                     if( !String.IsNullOrEmpty( links ) ) links += " &#8226; ";
+                     links += String.Format( "<a href='{0}'>{1}</a>" , pageUrl , pageName );
                    }
                  }
 
-                 jQuery.FromHtml( "<div id='AllFooter'/>" ).AppendTo( "div.wsite-footer" ).Append( x );
+                 jQuery.FromHtml( "<div id='AllFooter'/>" ).AppendTo( "div.wsite-footer" ).Append( links );
                }
              );
     }

@@ -34,13 +34,13 @@ namespace DrateVan
                     var el = jQuery.FromElement(itmEl);
                     if (itmEl == null || el.Length == 0) return true;
 
-                    var nlpi = new BelriniaListItem
+                    var item = new BelriniaListItem
                     {
                         Html = el.GetHtml(),
                         ListType = tag,
                         Stars = BelriniaStar.GetLevel(el)
                     };
-                    list[i.ToString()] = nlpi;
+                    list[i.ToString()] = item;
                     return true;
                 });
             }

@@ -173,11 +173,11 @@ public static class SqlThings
 		// keeps the caller's awp, so the caller still gets one completion.
 		if ( _isLoading )
 		{
-			Action Awkward = delegate()
+			Action retry = delegate()
 				{
 					RetrieveTopicsAw( awp, topic, userId, secret );
 				};
-			Snsb.Defer( Awkward, 13 );
+			Snsb.Defer( retry, 13 );
 		}
 		else
 		{
@@ -215,12 +215,12 @@ public static class SqlThings
 
 	public static void RetrieveThingsAw ( Await awp, string id, string userId )
 	{
-		Action Awkward = delegate()
+		Action retry = delegate()
 			{
 				RetrieveThingsAw( awp, id, userId );
 			};
 		if ( _isLoading ) {
-			Snsb.Defer( Awkward, 13 );
+			Snsb.Defer( retry, 13 );
 		} else {
 			_isLoading = true;
 
@@ -254,12 +254,12 @@ public static class SqlThings
 
 	public static void SearchThingsAw ( Await awp, string search )
 	{
-		Action Awkward = delegate()
+		Action retry = delegate()
 			{
 				SearchThingsAw( awp, search );
 			};
 		if ( _isLoading ) {
-			Snsb.Defer( Awkward, 13 );
+			Snsb.Defer( retry, 13 );
 		} else {
 			_isLoading = true;
 
@@ -274,24 +274,24 @@ public static class SqlThings
 	[AlternateSignature]
 	public static extern void RemoveThing ( SqlThingData td );
 
-	public static void RemoveThing ( object mpx ) //uses Await.AsyncAw
+	public static void RemoveThing ( object idOrThing ) //uses Await.AsyncAw
 	{
-		RemoveThingAw( Await.AsyncAw, mpx );
+		RemoveThingAw( Await.AsyncAw, idOrThing );
 	}
 
 	[AlternateSignature]
 	public static extern void RemoveThingAw ( Await awp, SqlThingData td );
 
-	public static void RemoveThingAw ( Await awp, object mpx )
+	public static void RemoveThingAw ( Await awp, object idOrThing )
 	{
-		// mpx may be an id string or a SqlThingData; the topic below is still read from it as a
+		// idOrThing may be an id string or a SqlThingData; the topic below is still read from it as a
 		// SqlThingData.
-		string id = Type.GetScriptType( mpx ) == "string" ? (string)mpx : ( (SqlThingData)mpx ).id;
+		string id = Type.GetScriptType( idOrThing ) == "string" ? (string)idOrThing : ( (SqlThingData)idOrThing ).id;
 
 		new Await().AddAw( BrowserUser.WaitSessionLockAw )
 		.AddDl( delegate( Await aw )
 		{
-			RawTransactAw( aw, new Dictionary( "id", id, "topic", ( (SqlThingData)mpx ).topic, "userId", Snsb.MasterId ), "deleteById" );
+			RawTransactAw( aw, new Dictionary( "id", id, "topic", ( (SqlThingData)idOrThing ).topic, "userId", Snsb.MasterId ), "deleteById" );
 		} )
 		.AddDx( delegate( Await aw )
 		{
@@ -381,11 +381,11 @@ public static class SqlThings
 					if ( db.result )
 						aw.Done( db.content );
 					else if ( db.loginError && _loginErrEvReg ) {
-						Action<Await> AwkwardInside2 = delegate( Await aw2 )
+						Action<Await> redo = delegate( Await aw2 )
 						{
 							RawTransactAw( aw2, keys, transact, content );
 						};
-						object[] args = { new SqlThingsEvObject( "redo", AwkwardInside2, "awp", aw, "db", db, "keys", keys, "td", content ) };
+						object[] args = { new SqlThingsEvObject( "redo", redo, "awp", aw, "db", db, "keys", keys, "td", content ) };
 						jQuery.Document.Trigger( LoginErrEw, args );
 					} else
 						aw.Done( DefaultResult["content"] );
