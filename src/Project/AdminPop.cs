@@ -94,33 +94,21 @@ table.LogTable th, table.LogTable td {
 			Surface.Spinner(true);
 			// A null admin password is sent as an empty value. Only the response's "ot" field is
 			// shown.
-			jQuery.Ajax(new jQueryAjaxOptions {
-				Url = "/files/belrinia/App/site.build.php",
-				Type = "POST",
-				DataType = "json",
-				Data = new Dictionary("cmd", "copyToChildren", "password", BrowserUser.AdminPassword ?? ""),
-				Success = (data, textStatus, request) => {
-					Surface.Spinner(false);
-					var d = (Dictionary) data;
-					Inform.Debug((string)d["ot"]);                    
-				}
-			});                    
+			jQuery.Post("/files/belrinia/App/site.build.php", new Dictionary("cmd", "copyToChildren", "password", BrowserUser.AdminPassword ?? ""), data => {
+				Surface.Spinner(false);
+				var d = (Dictionary) data;
+				Inform.Debug((string)d["ot"]);                    
+			}, "json");                    
 		}
 
 		public static void LoveCopy(jQueryEvent e)
 		{       
 			Surface.Spinner(true);
-			jQuery.Ajax(new jQueryAjaxOptions {
-				Url = "/files/belrinia/App/site.build.php",
-				Type = "POST",
-				DataType = "json",
-				Data = new Dictionary("cmd", "copyToLove", "password", BrowserUser.AdminPassword ?? ""),
-				Success = (data, textStatus, request) => {
-					Surface.Spinner(false);
-					var d = (Dictionary) data;
-					Inform.Debug((string)d["ot"]);                    
-				}
-			});                    
+			jQuery.Post("/files/belrinia/App/site.build.php", new Dictionary("cmd", "copyToLove", "password", BrowserUser.AdminPassword ?? ""), data => {
+				Surface.Spinner(false);
+				var d = (Dictionary) data;
+				Inform.Debug((string)d["ot"]);                    
+			}, "json");                    
 		}
 
 		public static void ShowLogs(jQueryEvent e)

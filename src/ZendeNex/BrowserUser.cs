@@ -206,18 +206,13 @@ namespace ZendeNex {
 		//
 		public static void RetrieveSession(Action<object> fn) {
             _startTime = Date.Now.GetTime();
-            jQuery.Ajax(new jQueryAjaxOptions {
-                Url = BrowserUser.GetSessionUrl,
-                Type = "POST",
-                DataType = "json",
-                Data = new Dictionary("adminPassword", BrowserUser.AdminPassword),
-				Success = delegate(object data, string textStatus, jQueryXmlHttpRequest request) {
+            jQuery.Post(BrowserUser.GetSessionUrl, new Dictionary("adminPassword", BrowserUser.AdminPassword),
+				delegate(object data) {
 				    LoadTime = Date.Now.GetTime() - _startTime;
                     Project.Config.LoadFactor = LoadTime / 333;
 					Inform.Trace("Session load time {0}, factor {1}", LoadTime, Project.Config.LoadFactor);
 					fn(data);
-				}
-            });
+				}, "json");
 		} // method RetrieveSession
 		//
 		public static void AdminLoginAw(Await awp, string password) {

@@ -24,6 +24,7 @@ namespace jQueryApi {
         public extern static jQueryXmlHttpRequest Ajax(jQueryAjaxOptions options);
         public extern static jQueryXmlHttpRequest Get(string url, Action<object> callback);
         [ScriptName("getJSON")] public extern static jQueryXmlHttpRequest GetJson(string url, Action<object> callback);
+        public extern static jQueryXmlHttpRequest Post(string url, object data, Action<object> callback, string dataType);
         public extern static jQueryXmlHttpRequest GetScript(string url);
         public extern static object Extend(params object[] objects);
         public extern static bool IsArray(object o);
